@@ -211,7 +211,9 @@ namespace Garlavel
 
             //// pastas para estabelecer comunicação entre GarlavelNFS-e.exe e Project.Exe
             BASE_PATH = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            BASE_PATH_ARQUIVO = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), "Temp");
+            //// a pasta de sistema dá o drive (C:\); sem ela (Mono), vale a raiz da pasta do aplicativo
+            string raiz = string.IsNullOrEmpty(Environment.SystemDirectory) ? BASE_PATH : Environment.SystemDirectory;
+            BASE_PATH_ARQUIVO = Path.Combine(Path.GetPathRoot(raiz), "Temp");
             BASE_PATH_ARQUIVO = Path.Combine(BASE_PATH_ARQUIVO, "NFSe");
 
             if (!ArquivoUtil.ExisteDiretorio(BASE_PATH_ARQUIVO))
@@ -600,7 +602,8 @@ namespace Garlavel
             {
                 name = "Interop." + name;
             }
-            if (name.EndsWith("resources"))
+            //// assemblies opcionais que o runtime procura (XmlSerializer, acessibilidade do WinForms do Mono)
+            if (name.EndsWith("resources") || name.EndsWith("XmlSerializers") || name == "UIAutomationWinforms")
                 return null;
 
             name = name + ".dll";

@@ -34,10 +34,10 @@ namespace Garlavel.Servicos
 		public static bool UsarParentForm = true;
 
 		/// <summary>
-		/// Subject distinguished name of the certificate to load. When it is empty, BuscaNome opens
-		/// a picker and stores the chosen subject here.
+		/// Subject distinguished name of the certificate to load, from the appSetting Certificado.
+		/// When it is empty, BuscaNome opens a picker and stores the chosen subject here.
 		/// </summary>
-		public static string fCertificado = null;
+		public static string fCertificado = System.Configuration.ConfigurationManager.AppSettings["Certificado"];
 		/// <summary>
 		/// Cached by CurrentCertificado. While this stays null, each read of CurrentCertificado
 		/// searches the store again.

@@ -7,10 +7,8 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Xml.Schema;
 using System.Linq;
-using Garlavel.Comum;
 using Garlavel.Db;
 using System.Data;
-using Garlavel.Dominio;
 using System.Windows.Forms;
 using System.Security.Cryptography.Xml;
 using Newtonsoft.Json;
@@ -36,7 +34,7 @@ namespace Garlavel.Servicos
         protected string IPM_SENHA = "";
         protected string IPM_CODIGO = "";
         protected string IPM_URL = "";
-        protected string URL_AMBIENTE_NACIONAL = "https://sefin.nfse.gov.br/sefinnacional";
+        protected string URL_AMBIENTE_NACIONAL = System.Configuration.ConfigurationManager.AppSettings["URL_AMBIENTE_NACIONAL"] ?? "https://sefin.nfse.gov.br/sefinnacional";
         public List<int> STATUS_AUTORIZADOS = new List<int> { 4, 7, 8 };
 
         private int fCodigoCidade = 0;
@@ -118,6 +116,8 @@ namespace Garlavel.Servicos
                     retorno.Mensagem = $"CNPJ: {StringUtil.FormatarCNPJ(Program.Lic.CNPJ)} sem licença para utilizar NFS-e pela [IPM Fiscal]";
                 }
             }
+            //// o endereço do IPM pode vir da configuração (IPM_URL_<código da cidade>)
+            IPM_URL = System.Configuration.ConfigurationManager.AppSettings["IPM_URL_" + CodigoCidade] ?? IPM_URL;
             return retorno;
         }
 

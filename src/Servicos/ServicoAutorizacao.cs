@@ -1,12 +1,8 @@
 using Newtonsoft;
 using Newtonsoft.Json.Linq;
 using Garlavel;
-using Garlavel.Data;
 using Garlavel.Db;
-using Garlavel.Drawing;
-using Garlavel.Extensions;
 using Garlavel.Utils;
-using Garlavel.Windows.Forms;
 using RestSharp;
 using System;
 using System.Collections.Generic;
