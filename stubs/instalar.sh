@@ -4,7 +4,7 @@
 # gcc para as impressoras simuladas, aiosmtpd como servidor de e-mail).
 set -e
 faltando=0
-for comando in mono certmgr xvfb-run sqlite3 gcc openssl xauth; do
+for comando in mono certmgr xvfb-run sqlite3 gcc openssl xauth xdotool; do
     command -v "$comando" > /dev/null || faltando=1
 done
 /usr/bin/python3 -c "import aiosmtpd" 2> /dev/null || faltando=1
@@ -12,5 +12,5 @@ done
 if [ "$faltando" = 1 ]; then
     export DEBIAN_FRONTEND=noninteractive
     apt-get update -qq
-    apt-get install -y -qq mono-complete xvfb xauth libgdiplus sqlite3 python3-aiosmtpd gcc openssl > /dev/null
+    apt-get install -y -qq mono-complete xvfb xauth xdotool libgdiplus sqlite3 python3-aiosmtpd gcc openssl > /dev/null
 fi
