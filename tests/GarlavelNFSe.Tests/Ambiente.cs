@@ -105,6 +105,44 @@ namespace Garlavel.Tests
             }
         }
 
+        static Process fPrefeituras;
+
+        /// <summary>
+        /// Inicia (uma vez por execução dos testes) o stand-in stubs/Prefeituras em 127.0.0.1:8090,
+        /// o endereço da configuração desta máquina, com uma pasta de dados nova.
+        /// </summary>
+        public static void IniciarPrefeituras()
+        {
+            if (fPrefeituras != null && !fPrefeituras.HasExited)
+            {
+                return;
+            }
+            string dados = Path.Combine(Path.GetTempPath(), "garlavel-testes", "prefeituras-" + Guid.NewGuid().ToString("N"));
+            string exe = Path.Combine(Raiz, "stubs", "Prefeituras", "bin", "Release", "net48", "Prefeituras.exe");
+            fPrefeituras = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" http://127.0.0.1:8090/ \"{1}\"", exe, dados)) { UseShellExecute = false });
+            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            {
+                if (!fPrefeituras.HasExited)
+                {
+                    fPrefeituras.Kill();
+                }
+            };
+            Aguardar(() =>
+            {
+                try
+                {
+                    using (new System.Net.Sockets.TcpClient("127.0.0.1", 8090))
+                    {
+                        return true;
+                    }
+                }
+                catch (System.Net.Sockets.SocketException)
+                {
+                    return false;
+                }
+            }, 30);
+        }
+
         public static Process Iniciar(string argumento)
         {
             ProcessStartInfo info = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\"", Path.Combine(PastaExe, "GarlavelNFS-e.exe"), argumento))
