@@ -162,7 +162,7 @@ namespace Garlavel.Tests
             string janela = Rodar("xdotool", "search --name \"Observações da NFS-e\"", false).Split('\n').FirstOrDefault(l => l.Trim().Length > 0);
             if (janela != null)
             {
-                Rodar("xdotool", string.Format("windowactivate --sync {0} key --window {0} Return", janela.Trim()), false);
+                Rodar("xdotool", string.Format("windowfocus --sync {0} key Return", janela.Trim()), false);
             }
         }
 
