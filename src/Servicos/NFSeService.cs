@@ -551,7 +551,8 @@ namespace Garlavel.Servicos
 
 
 		/// <summary>
-		/// Local simulation of a batch receipt. The only item is a protocol string.
+		/// Local simulation of a batch receipt: NumeroLote, DataRecebimento and a protocol string, in
+		/// the order of the real reply (the Thema flow reads the protocol as Items[2]).
 		/// </summary>
 		public ItemResult<EnviarLoteRpsResposta> ExecutaServicoTestes(EnviarLoteRpsEnvio DADOS, out string xml)
 		{
@@ -563,11 +564,11 @@ namespace Garlavel.Servicos
 				Sucesso = true
 			};
 
-			result.Dados.ItemsElementName = new ItemsChoiceType3[] { ItemsChoiceType3.Protocolo };
+			result.Dados.ItemsElementName = new ItemsChoiceType3[] { ItemsChoiceType3.NumeroLote, ItemsChoiceType3.DataRecebimento, ItemsChoiceType3.Protocolo };
 			// The fixed seed 566 makes Next give the same value on every call. That value lies in
 			// 8999..9998 and is padded to nine digits, for example "000008999", so every simulated
 			// protocol is identical.
-			result.Dados.Items = new object[] { "AQ0022382G2014P" + new Random(566).Next(8999, 9999).ToString("000000000") };
+			result.Dados.Items = new object[] { DADOS.LoteRps.NumeroLote, DateTime.Now, "AQ0022382G2014P" + new Random(566).Next(8999, 9999).ToString("000000000") };
 
 			return result;
 		}

@@ -25,6 +25,7 @@
 --        "descrição|outras informações" e o produto 170101, que está em ListaServicos.dll
 --   x03  já autorizada (StatusNFe 4, Numero, ChaveNFe, ProtocoloNFe, DataTxNfe)
 --   103  "CONSUMIDOR FINAL", não transmitida;  104 autorizada;  105 cancelada (StatusNFe 5)
+--   304, 404  "CONSUMIDOR FINAL", não transmitidas (Esteio e Montenegro não as aceitam)
 --
 -- A cidade vem da licença (parâmetro 7: Cidade e CNPJ da linha da unidade acima; a licença do
 -- ambiente nacional usa a cidade Porto Alegre, o CNPJ 10764374000137 e o parâmetro 8 "AN").
@@ -272,10 +273,12 @@ INSERT INTO Tabela_Nota1 (Link, Numero, Serie, Cliente, Unidade_negocio, Tipo_No
   (301, 0, NULL, 31, 3, 1, 500.00, 0, 16.00, 3.25, 15.00, 7.50, 0, 0, 0, NULL, NULL, 0, 0, NULL, NULL, 1, '5933'),
   (302, 0, NULL, 32, 3, 1, 180.00, 0, 5.40, 1.17, 5.40, 0, 0, 0, 0, NULL, NULL, NULL, 0, NULL, NULL, 1, '5933'),
   (303, 33, '1', 31, 3, 1, 900.00, 0, 45.00, 5.85, 27.00, 0, 0, 0, 0, '2026000303', 'E5R8T2W9', 4, 5, NULL, NULL, 1, '5933'),
+  (304, 0, NULL, 1, 3, 1, 90.00, 0, 2.70, 0.59, 2.70, 0, 0, 0, 0, NULL, NULL, 0, 0, NULL, NULL, 1, '5933'),
 -- Montenegro
   (401, 0, NULL, 41, 4, 1, 700.00, 0, 14.00, 4.55, 21.00, 0, 4.55, 21.00, 0, NULL, NULL, 0, 0, NULL, NULL, 1, '5933'),
   (402, 0, NULL, 42, 4, 1, 120.00, 0, 2.40, 0.78, 3.60, 0, 0, 0, 0, NULL, NULL, 0, 0, NULL, NULL, 1, '5933'),
   (403, 8, '1', 41, 4, 1, 350.00, 0, 14.00, 2.28, 10.50, 0, 0, 0, 0, '2026000403', 'M4N7B1V6', 4, 5, NULL, NULL, 1, '5933'),
+  (404, 0, NULL, 1, 4, 1, 60.00, 0, 1.20, 0.39, 1.80, 0, 0, 0, 0, NULL, NULL, 0, 0, NULL, NULL, 1, '5933'),
 -- Osório
   (501, 0, NULL, 51, 5, 1, 1000.00, 0, 36.00, 6.50, 30.00, 0, 0, 0, 0, NULL, NULL, 0, 0, NULL, NULL, 1, '5933'),
   (502, 0, NULL, 52, 5, 1, 260.00, 0, 7.80, 1.69, 7.80, 0, 0, 0, 0, NULL, NULL, 0, 0, NULL, NULL, 1, '5933'),
@@ -307,9 +310,11 @@ INSERT INTO Tabela_Nota2 (Link, Codigo, Numero, Valor, Base_ISS, Aliquota_ISS, V
   (301, '1002', 0, 200.00, 200.00, 2, 4.00, 1.30, 6.00, 0, NULL),
   (302, '1004', 0, 180.00, 180.00, 3, 5.40, 1.17, 5.40, 0, NULL),
   (303, '1003', 33, 900.00, 900.00, 5, 45.00, 5.85, 27.00, 0, NULL),
+  (304, '1004', 0, 90.00, 90.00, 3, 2.70, 0.59, 2.70, 0, NULL),
   (401, '1005', 0, 700.00, 700.00, 2, 14.00, 4.55, 21.00, 0, NULL),
   (402, '1002', 0, 120.00, 120.00, 2, 2.40, 0.78, 3.60, 0, NULL),
   (403, '1001', 8, 350.00, 350.00, 4, 14.00, 2.28, 10.50, 0, NULL),
+  (404, '1002', 0, 60.00, 60.00, 2, 1.20, 0.39, 1.80, 0, NULL),
   (501, '1001', 0, 500.00, 500.00, 4, 20.00, 3.25, 15.00, 0, NULL),
   (501, '1001', 0, 300.00, 300.00, 4, 12.00, 1.95, 9.00, 0, NULL),
   (501, '1002', 0, 200.00, 200.00, 2, 4.00, 1.30, 6.00, 0, NULL),
