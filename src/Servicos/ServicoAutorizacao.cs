@@ -1115,6 +1115,9 @@ namespace Garlavel.Servicos
             // tributa_municipio_prestador is always "S".
             if ((switched != null) && (switched.Rows.Count > 0))
             {
+                // The grouped note row holds only its first service list's sum; the note total is
+                // the sum of every list.
+                vlrServico = string.Format("{0:0.00}", switched.Rows.Cast<DataRow>().Sum(r => toDecimal(r["Total"])));
 
                 foreach (DataRow rdue in switched.Rows)
 
