@@ -13,18 +13,12 @@ namespace Garlavel
         public static string BasePath { get; set; }
 
         /// <summary>
-        /// Código do tema em uso (o último passado a SetTema).
-        /// </summary>
-        public static int Tema { get; private set; }
-
-        /// <summary>
         /// Aplica o tema do funcionário à barra de comandos (Repositorio.Current.axCommandBars).
-        /// A barra de comandos desta compilação (stubs/XtremeSuite) não tem tema visual, então só o
-        /// código do tema é guardado.
+        /// A barra de comandos desta compilação (stubs/XtremeSuite) não tem tema visual, então não
+        /// há o que aplicar.
         /// </summary>
         public static void SetTema(int tema, object commandBars)
         {
-            Tema = tema;
         }
 
         /// <summary>
