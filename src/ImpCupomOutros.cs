@@ -77,6 +77,7 @@ namespace Garlavel
             } else {
                 fPrinter.PrintLines(4);
             }            
+            fPrinter.ClosePrinter();
         }
     }
 }

@@ -32,6 +32,7 @@ namespace Garlavel
                     fPrinter.PrintLine(StringUtil.SemAcentos(vTexto.Replace("#<BARRAS:", "")), true);
                 }
                 fPrinter.PrintLines(8);
+                fPrinter.ClosePrinter();
             }
             else
             {

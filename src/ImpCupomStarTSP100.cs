@@ -68,6 +68,7 @@ namespace Garlavel
             } else {
                 fPrinter.PrintLines(4);
             }
+            fPrinter.ClosePrinter();
         }
     }
 }

@@ -10,6 +10,9 @@ bash "$RAIZ/stubs/instalar.sh"
 dotnet build "$RAIZ/src/GarlavelNFSe.csproj" -c Release -nologo -v q > /dev/null
 dotnet build "$RAIZ/stubs/BancoAccess/BancoAccess.csproj" -c Release -nologo -v q -o "$EXE_DIR" > /dev/null
 dotnet build "$RAIZ/stubs/Prefeituras/Prefeituras.csproj" -c Release -nologo -v q > /dev/null
+for dll in winspool MP2032 DarumaFrameWork; do
+    gcc -shared -fPIC -O2 -o "$EXE_DIR/lib$dll.so" "$RAIZ/stubs/impressoras/$dll.c"
+done
 cp "$RAIZ/stubs/GarlavelNFS-e.exe.config" "$EXE_DIR/"
 temp=$(mktemp -d)
 bash "$RAIZ/stubs/banco/criar.sh" "$temp" > /dev/null

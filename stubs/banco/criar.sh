@@ -6,6 +6,7 @@
 #   DESTINO/Dlls/ListaServicos.dll    lista de serviços, lida na pasta Dlls ao lado do banco
 #   DESTINO/IBPTax.dll                tributos aproximados, lido ao lado do executável: DESTINO
 #                                     deve ser a pasta do GarlavelNFS-e.exe (senão copie-o para lá)
+#   DESTINO/PDV10.ini                 impressora de cupom, lida na pasta do banco
 # Arquivos existentes são substituídos. UNIDADE (opcional) grava Tabela_Config.Minha_UN, a
 # unidade da cidade a rodar (1 Porto Alegre ... 8 ambiente nacional; ver banco.sql).
 # Uso: criar.sh DESTINO [UNIDADE]
@@ -36,6 +37,7 @@ mkdir -p "$DESTINO/Dlls"
 criar "$AQUI/banco.sql" "$DESTINO/GARLAVEL.MDB"
 criar "$AQUI/ListaServicos.sql" "$DESTINO/Dlls/ListaServicos.dll"
 criar "$AQUI/IBPTax.sql" "$DESTINO/IBPTax.dll"
+cp "$AQUI/PDV10.ini" "$DESTINO/PDV10.ini"
 
 if [ -n "$UNIDADE" ]; then
     sqlite3 -bail "$DESTINO/GARLAVEL.MDB" "UPDATE Tabela_Config SET Minha_UN = $UNIDADE;"
