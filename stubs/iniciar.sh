@@ -19,5 +19,9 @@ if ! pgrep -f "Prefeituras.exe" > /dev/null; then
     mkdir -p "$DADOS/prefeituras"
     nohup mono "$RAIZ/stubs/Prefeituras/bin/Release/net48/Prefeituras.exe" http://127.0.0.1:8090/ "$DADOS/prefeituras" > "$DADOS/prefeituras.log" 2>&1 &
 fi
+# Servidor SMTP de teste (stubs/smtp) do e-mail direto: mensagens em $DADOS/emails.
+if ! (exec 3<> /dev/tcp/127.0.0.1/8025) 2> /dev/null; then
+    nohup bash "$RAIZ/stubs/smtp/iniciar.sh" "$DADOS/emails" 8025 > "$DADOS/smtp.log" 2>&1 &
+fi
 
 xvfb-run -a -s "-screen 0 1280x1024x24" mono "$EXE_DIR/GarlavelNFS-e.exe" "$@"

@@ -81,7 +81,8 @@ namespace Garlavel.Servicos
                 {
                     emails.Add(dadosNfse.Dados.Rows[0]["Email"].ToString());
                 }
-                if (!string.IsNullOrEmpty(dadosNfse.Dados.Rows[0]["Email_NFE"].ToString()))
+                // Email_NFE falls back to Email in the query, so an address already added is skipped.
+                if (!string.IsNullOrEmpty(dadosNfse.Dados.Rows[0]["Email_NFE"].ToString()) && !emails.Contains(dadosNfse.Dados.Rows[0]["Email_NFE"].ToString()))
                 {
                     emails.Add(dadosNfse.Dados.Rows[0]["Email_NFE"].ToString());
                 }
@@ -99,7 +100,6 @@ namespace Garlavel.Servicos
                     {
                         MessageBox.Show("E-mail não enviado: " + ret.Mensagem, "Garlavel NFS-e", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     }
-                    ret.Sucesso = true;
                     if (ret.Sucesso)
                     {
                         new Db.DbNFSe().Update_NFSe_Status(LinkPrincipal, 8);

@@ -328,9 +328,10 @@ INSERT INTO Tabela_Nota2 (Link, Codigo, Numero, Valor, Base_ISS, Aliquota_ISS, V
   (803, '1003', 7, 2500.00, 2500.00, 5, 125.00, 16.25, 75.00, 0, NULL);
 
 -- Senha mestre "MESTRE" cifrada por DbCustomizacao.Encriptado. E-mail direto (EnvioEmail 0) pelo
--- servidor SMTP de teste em 127.0.0.1:8025, sem autenticação; Email_Usuario é o remetente.
+-- servidor SMTP de teste (stubs/smtp) em 127.0.0.1:8025, com autenticação (sem ela o programa pede
+-- as credenciais do Windows, que o SmtpClient do Mono não tem); Email_Usuario é o remetente.
 INSERT INTO Tabela_Config (Minha_UN, Senha, TaxaJuros, Email_Host, Email_Port, Email_Autenticacao, Email_Usuario, Email_Senha, NFSe_Guilhotina, NFSe_Espacamento_Reduzido, SimplesNacional, EnvioEmail) VALUES
-  (1, 'PVVeUV', 2.5, '127.0.0.1', '8025', 0, 'nfse@exemplo.com.br', 'senha123', 1, 0, 0, 0);
+  (1, 'PVVeUV', 2.5, '127.0.0.1', '8025', 1, 'nfse@exemplo.com.br', 'senha123', 1, 0, 0, 0);
 
 -- Senhas cifradas: 1 = "1234", 2 = "4321". O funcionário 2 não tem tema (vale o padrão 2899).
 INSERT INTO Tabela_Fun (Codigo, Nome, Senha, Senha_Auxiliar, Administrativo, Gerente, Vendedor, Operador, Loja, TemaGarlavel) VALUES
