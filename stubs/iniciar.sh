@@ -15,7 +15,7 @@ bash "$RAIZ/stubs/preparar.sh"
 for n in 1 2 3 4 5 6 7 8; do
     [ -f "$DADOS/UN$n/GARLAVEL.MDB" ] || bash "$RAIZ/stubs/banco/criar.sh" "$DADOS/UN$n" $n
 done
-if ! pgrep -f "Prefeituras.exe" > /dev/null; then
+if ! (exec 3<> /dev/tcp/127.0.0.1/8090) 2> /dev/null; then
     mkdir -p "$DADOS/prefeituras"
     nohup mono "$RAIZ/stubs/Prefeituras/bin/Release/net48/Prefeituras.exe" http://127.0.0.1:8090/ "$DADOS/prefeituras" > "$DADOS/prefeituras.log" 2>&1 &
 fi

@@ -119,14 +119,17 @@ namespace Garlavel.Tests
             }
             string dados = Path.Combine(Path.GetTempPath(), "garlavel-testes", "prefeituras-" + Guid.NewGuid().ToString("N"));
             string exe = Path.Combine(Raiz, "stubs", "Prefeituras", "bin", "Release", "net48", "Prefeituras.exe");
-            fPrefeituras = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" http://127.0.0.1:8090/ \"{1}\"", exe, dados)) { UseShellExecute = false });
-            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            Directory.CreateDirectory(dados);
+            fPrefeituras = Process.Start(new ProcessStartInfo("bash", string.Format("-c \"exec mono '{0}' http://127.0.0.1:8090/ '{1}' > '{1}/servidor.log' 2>&1\"", exe, dados)) { UseShellExecute = false });
+            EventHandler encerrar = (s, e) =>
             {
                 if (!fPrefeituras.HasExited)
                 {
                     fPrefeituras.Kill();
                 }
             };
+            AppDomain.CurrentDomain.DomainUnload += encerrar;
+            AppDomain.CurrentDomain.ProcessExit += encerrar;
             Aguardar(() =>
             {
                 try
