@@ -9,11 +9,12 @@
 // habilitado na cidade) e processado na recepção: cada RPS vira uma NFS-e numerada ano + sequência,
 // que a consulta por RPS, a do lote e o cancelamento acham depois. Cada prefixo guarda o que emitiu
 // no Armazem ("thema-<prefixo>"). O que não dá para processar volta numa ListaMensagemRetorno:
-//   E1   assinatura ausente ou que não confere        E46  tomador sem CPF/CNPJ
-//   E4   RPS não encontrado                           E78  NFS-e não encontrada
-//   E10  RPS já informado                             E79  cancelamento aceito, recibo (NfseCancelamento)
-//   E45  prestador não habilitado no município             só pela consulta do lote
-//   E86  protocolo não encontrado                     E160 XML mal formado ou fora do esquema
+//   E1   assinatura ausente ou que não confere      E46  tomador sem CPF/CNPJ
+//   E4   RPS não encontrado                         E78  NFS-e não encontrada
+//   E10  RPS já informado                           E86  protocolo não encontrado
+//   E45  prestador não habilitado no município      E160 XML mal formado ou fora do esquema
+// O cancelamento aceito responde RetCancelamento e a mensagem E79 (o recibo, NfseCancelamento,
+// sai na CompNfse das consultas), que o programa trata como sucesso.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,7 +41,7 @@ namespace Prefeituras
         /// <summary>
         /// Operações de cada serviço.
         /// </summary>
-        static readonly Dictionary<string, string[]> Operacoes = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
+        static readonly Dictionary<string, string[]> Operacoes = new Dictionary<string, string[]>
         {
             { "NFSEremessa", new[] { "recepcionarLoteRpsLimitado" } },
             { "NFSEconsulta", new[] { "consultarNfsePorRps", "consultarLoteRps", "consultarSituacaoLoteRps" } },
@@ -48,9 +49,13 @@ namespace Prefeituras
         };
 
         /// <summary>
-        /// Código IBGE e prestadores habilitados (CNPJ: inscrição municipal e razão social) de cada cidade.
+        /// Código IBGE de cada cidade (prefixo sem "-hom").
         /// </summary>
         static readonly Dictionary<string, int> Cidades = new Dictionary<string, int> { { "esteio", 4307708 }, { "montenegro", 4312401 } };
+
+        /// <summary>
+        /// Prestadores habilitados em cada cidade: CNPJ, inscrição municipal e razão social.
+        /// </summary>
         static readonly Dictionary<int, Dictionary<string, string[]>> Prestadores = new Dictionary<int, Dictionary<string, string[]>>
         {
             { 4307708, new Dictionary<string, string[]> { { "77888999000181", new[] { "23456", "EXEMPLO MANUTENÇÃO INDUSTRIAL LTDA" } } } },
@@ -268,7 +273,7 @@ namespace Prefeituras
             }
             return new XElement(Nfse + raiz,
                 new XElement(Nfse + "RetCancelamento", Ler(nota.Cancelamento)),
-                Mensagens("ListaMensagemRetorno", "E79|Recibo do cancelamento não disponível para download; pesquise o lote em alguns instantes.").Elements());
+                ListaMensagens("E79|Recibo do cancelamento não disponível para download; pesquise o lote em alguns instantes."));
         }
 
         #endregion
@@ -438,10 +443,14 @@ namespace Prefeituras
         /// </summary>
         static XElement Mensagens(string raiz, params string[] mensagens)
         {
-            return new XElement(Nfse + raiz,
-                new XElement(Nfse + "ListaMensagemRetorno", mensagens.Select(m => new XElement(Nfse + "MensagemRetorno",
-                    new XElement(Nfse + "Codigo", m.Split('|')[0]),
-                    new XElement(Nfse + "Mensagem", m.Substring(m.IndexOf('|') + 1))))));
+            return new XElement(Nfse + raiz, ListaMensagens(mensagens));
+        }
+
+        static XElement ListaMensagens(params string[] mensagens)
+        {
+            return new XElement(Nfse + "ListaMensagemRetorno", mensagens.Select(m => new XElement(Nfse + "MensagemRetorno",
+                new XElement(Nfse + "Codigo", m.Substring(0, m.IndexOf('|'))),
+                new XElement(Nfse + "Mensagem", m.Substring(m.IndexOf('|') + 1)))));
         }
 
         static void ResponderFalha(HttpListenerContext contexto, string mensagem)
