@@ -159,7 +159,8 @@ namespace Garlavel.Tests
         /// </summary>
         public static void ConfirmarObservacoes()
         {
-            string janela = Rodar("xdotool", "search --name \"Observações da NFS-e\"", false).Split('\n').FirstOrDefault(l => l.Trim().Length > 0);
+            // Só ASCII no padrão: o xdotool search não casa os acentos do título ("Observações").
+            string janela = Rodar("xdotool", "search --name \"^Observa.* da NFS-e$\"", false).Split('\n').FirstOrDefault(l => l.Trim().Length > 0);
             if (janela != null)
             {
                 Rodar("xdotool", string.Format("windowfocus --sync {0} key Return", janela.Trim()), false);
