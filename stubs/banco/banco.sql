@@ -11,7 +11,7 @@
 --
 --   UN  Cidade / ambiente               IBGE     CNPJ da unidade e da licença  Links
 --   1   Porto Alegre/RS                 4314902  11222333000181                101-105
---   2   Nova Petrópolis/RS              4313201  44555666000181                201-203
+--   2   Nova Petrópolis/RS              4313201  44555666000181                201-204
 --   3   Esteio/RS                       4307708  77888999000181                301-303
 --   4   Montenegro/RS                   4312401  12131415000183                401-403
 --   5   Osório/RS (IPM)                 4313508  11111111000111                501-503
@@ -25,6 +25,7 @@
 --        "descrição|outras informações" e o produto 170101, que está em ListaServicos.dll
 --   x03  já autorizada (StatusNFe 4, Numero, ChaveNFe, ProtocoloNFe, DataTxNfe)
 --   103  "CONSUMIDOR FINAL", não transmitida;  104 autorizada;  105 cancelada (StatusNFe 5)
+--   204  "CONSUMIDOR FINAL", não transmitida (StatusNFe NULL): Nova Petrópolis não o aceita
 --
 -- A cidade vem da licença (parâmetro 7: Cidade e CNPJ da linha da unidade acima; a licença do
 -- ambiente nacional usa a cidade Porto Alegre, o CNPJ 10764374000137 e o parâmetro 8 "AN").
@@ -268,6 +269,7 @@ INSERT INTO Tabela_Nota1 (Link, Numero, Serie, Cliente, Unidade_negocio, Tipo_No
   (201, 0, NULL, 21, 2, 1, 1200.00, 0, 60.00, 7.80, 36.00, 0, 0, 0, 132.00, NULL, NULL, 0, 0, NULL, NULL, 1, '5933'),
   (202, 0, NULL, 22, 2, 1, 800.00, 0, 40.00, 5.20, 24.00, 0, 0, 0, 0, NULL, NULL, 0, 0, 'Consultoria em gestão de processos|Contrato 15/2026', NULL, 1, '5933'),
   (203, 12, '1', 21, 2, 1, 450.00, 0, 18.00, 2.93, 13.50, 0, 0, 0, 0, '2026000203', 'NP2026X12', 4, 5, NULL, NULL, 1, '5933'),
+  (204, 0, NULL, 1, 2, 1, 150.00, 0, 7.50, 0.98, 4.50, 0, 0, 0, 0, NULL, NULL, NULL, 0, NULL, NULL, 1, '5933'),
 -- Esteio
   (301, 0, NULL, 31, 3, 1, 500.00, 0, 16.00, 3.25, 15.00, 7.50, 0, 0, 0, NULL, NULL, 0, 0, NULL, NULL, 1, '5933'),
   (302, 0, NULL, 32, 3, 1, 180.00, 0, 5.40, 1.17, 5.40, 0, 0, 0, 0, NULL, NULL, NULL, 0, NULL, NULL, 1, '5933'),
@@ -303,6 +305,7 @@ INSERT INTO Tabela_Nota2 (Link, Codigo, Numero, Valor, Base_ISS, Aliquota_ISS, V
   (201, '1003', 0, 1200.00, 1200.00, 5, 60.00, 7.80, 36.00, 60.00, NULL),
   (202, '170101', 0, 800.00, 800.00, 5, 40.00, 5.20, 24.00, 0, NULL),
   (203, '1001', 12, 450.00, 450.00, 4, 18.00, 2.93, 13.50, 0, NULL),
+  (204, '1003', 0, 150.00, 150.00, 5, 7.50, 0.98, 4.50, 0, NULL),
   (301, '1001', 0, 300.00, 300.00, 4, 12.00, 1.95, 9.00, 0, NULL),
   (301, '1002', 0, 200.00, 200.00, 2, 4.00, 1.30, 6.00, 0, NULL),
   (302, '1004', 0, 180.00, 180.00, 3, 5.40, 1.17, 5.40, 0, NULL),

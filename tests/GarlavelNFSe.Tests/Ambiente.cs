@@ -155,11 +155,12 @@ namespace Garlavel.Tests
         }
 
         /// <summary>
-        /// Confirma (Enter) a janela de observações da NFS-e, se estiver aberta.
+        /// Confirma (Enter) a janela de observações da NFS-e, se estiver aberta. O Mono grava o título
+        /// UTF-8 em WM_NAME como STRING (Latin-1), e o xdotool não o acha com os acentos.
         /// </summary>
         public static void ConfirmarObservacoes()
         {
-            string janela = Rodar("xdotool", "search --name \"Observações da NFS-e\"", false).Split('\n').FirstOrDefault(l => l.Trim().Length > 0);
+            string janela = Rodar("xdotool", "search --name \"Observa.+es da NFS-e\"", false).Split('\n').FirstOrDefault(l => l.Trim().Length > 0);
             if (janela != null)
             {
                 Rodar("xdotool", string.Format("windowfocus --sync {0} key Return", janela.Trim()), false);
