@@ -5,9 +5,8 @@
 // ConsultarSituacaoLoteRps (que recebe um ConsultarLoteRpsEnvio) e ConsultarNfsePorRps.
 // O xmlEnvio chega sem o namespace da ABRASF (o programa o tira antes de enviar): ele é reposto
 // antes de validar contra src/Schemas/nfse_4313201.xsd e de conferir as assinaturas. Cada RPS
-// aceito vira uma NFS-e numerada ano + 11 dígitos, por prestador, com a declaração ecoada e, em
-// OutrasInformacoes, o texto depois do primeiro '|' da discriminação (a convenção
-// "descrição|outras informações" do ERP). Um RPS repetido é recusado com E10 e um cancelamento
+// aceito vira uma NFS-e numerada ano + 11 dígitos, por prestador, com a declaração ecoada (o
+// leiaute 2.02 do pedido não traz OutrasInformacoes, então a NFS-e também não). Um RPS repetido é recusado com E10 e um cancelamento
 // repetido com E79, os códigos que o programa trata; os demais códigos são deste stand-in.
 using System;
 using System.Collections.Generic;
@@ -198,15 +197,10 @@ namespace Prefeituras
             }
             valoresNfse.Add(new XElement(Ns + "ValorLiquidoNfse", Texto(servicos - retencoes - (issRetido ? iss : 0))));
 
-            string discriminacao = (string)servico.Element(Ns + "Discriminacao");
-            int barra = discriminacao.IndexOf('|');
-            string outras = barra < 0 ? "" : discriminacao.Substring(barra + 1).Trim();
-
             XElement infNfse = new XElement(Ns + "InfNfse", new XAttribute("Id", "nfse" + numero),
                 new XElement(Ns + "Numero", numero),
                 new XElement(Ns + "CodigoVerificacao", Guid.NewGuid().ToString("N").Substring(0, 9).ToUpperInvariant()),
                 new XElement(Ns + "DataEmissao", Agora()),
-                outras.Length > 0 ? new XElement(Ns + "OutrasInformacoes", outras) : null,
                 valoresNfse,
                 new XElement(Ns + "PrestadorServico", new XElement(Ns + "IdentificacaoPrestador", inf.Element(Ns + "Prestador").Elements())),
                 new XElement(Ns + "DeclaracaoPrestacaoServico", declaracao.Elements()));

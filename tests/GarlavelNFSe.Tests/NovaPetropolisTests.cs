@@ -24,8 +24,8 @@ namespace Garlavel.Tests
 
             Assert.Equal("202" + OK, Ambiente.Executar(Ambiente.Linha(banco, 202, "TRANSMITIR", 2)));
 
-            // Status 4, número, protocolo e código de verificação; as outras informações voltam
-            // depois do '|' em DadosAdicionais.
+            // Status 4, número, protocolo e código de verificação; DadosAdicionais segue como o ERP
+            // gravou ("descrição|outras informações").
             string[] nota = Ambiente.Consultar(banco, "SELECT StatusNFe, Numero, ProtocoloNFe, ChaveNFe, DadosAdicionais FROM Tabela_Nota1 WHERE Link = 202").Split('|');
             Assert.Equal("4", nota[0]);
             Assert.NotEqual("0", nota[1]);
