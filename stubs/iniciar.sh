@@ -3,7 +3,7 @@
 # GarlavelNFS-e.exe com um argumento (campos separados por ';') ou com INICIAR (modo serviço).
 # Prepara a máquina (stubs/preparar.sh), os bancos de demonstração (um por unidade de negócio,
 # em $GARLAVEL_DADOS/UN<n>/GARLAVEL.MDB, padrão ~/garlavel) e o servidor das prefeituras
-# (stubs/Prefeituras em 127.0.0.1:8090), e roda o programa sob Xvfb.
+# (stubs/Prefeituras em 127.0.0.1:8090), e roda o programa na tela de $DISPLAY ou, sem ela, sob Xvfb.
 # Uso: bash stubs/iniciar.sh '<argumento>'   |   bash stubs/iniciar.sh INICIAR
 set -e
 RAIZ=$(cd "$(dirname "$0")/.." && pwd)
@@ -24,4 +24,8 @@ if ! (exec 3<> /dev/tcp/127.0.0.1/8025) 2> /dev/null; then
     nohup bash "$RAIZ/stubs/smtp/iniciar.sh" "$DADOS/emails" 8025 > "$DADOS/smtp.log" 2>&1 &
 fi
 
-xvfb-run -a -s "-screen 0 1280x1024x24" mono "$EXE_DIR/GarlavelNFS-e.exe" "$@"
+if [ -n "$DISPLAY" ]; then
+    mono "$EXE_DIR/GarlavelNFS-e.exe" "$@"
+else
+    xvfb-run -a -s "-screen 0 1280x1024x24" mono "$EXE_DIR/GarlavelNFS-e.exe" "$@"
+fi
