@@ -1,3 +1,5 @@
+// Parte do stand-in stubs/Prefeituras (ver Program.cs): leitura e resposta HTTP/SOAP, conferência
+// das assinaturas XML e o armazém do que cada serviço simulado emitiu.
 using System;
 using System.IO;
 using System.Linq;
