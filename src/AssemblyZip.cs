@@ -23,7 +23,7 @@ namespace Garlavel
         /// <summary>
         /// Carrega a DLL "Nome.dll" do recurso "Nome_dll" (sem diferenciar maiúsculas, pois o
         /// AssemblyResolve pede "Interop.dao.dll" e o recurso é Interop_DAO_dll). O conteúdo pode
-        /// estar comprimido (gzip ou zip) ou não. Devolve null quando o recurso não existe, está
+        /// estar comprimido com gzip ou não. Devolve null quando o recurso não existe, está
         /// vazio ou não é uma DLL .NET.
         /// </summary>
         public static Assembly Load(string dllName)
@@ -82,24 +82,6 @@ namespace Garlavel
                 {
                     gzip.CopyTo(saida);
                     return saida.ToArray();
-                }
-            }
-
-            // zip (PK): a primeira entrada é a DLL
-            if (dados[0] == 'P' && dados[1] == 'K')
-            {
-                using (ZipArchive zip = new ZipArchive(new MemoryStream(dados), ZipArchiveMode.Read))
-                {
-                    if (zip.Entries.Count == 0)
-                    {
-                        return null;
-                    }
-                    using (Stream entrada = zip.Entries[0].Open())
-                    using (MemoryStream saida = new MemoryStream())
-                    {
-                        entrada.CopyTo(saida);
-                        return saida.ToArray();
-                    }
                 }
             }
 

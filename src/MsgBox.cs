@@ -17,7 +17,7 @@ namespace Garlavel
         {
             if (!temporizado || segundos <= 0)
             {
-                return MessageBox.Show(texto, Application.ProductName, botoes, icone);
+                return MessageBox.Show(texto, Program.AppName, botoes, icone);
             }
 
             using (FormMsgBox form = new FormMsgBox(texto, icone, botoes, segundos))
@@ -97,7 +97,7 @@ namespace Garlavel
 
             private void AtualizarTitulo()
             {
-                Text = string.Format("{0} ({1})", Application.ProductName, fRestante);
+                Text = string.Format("{0} ({1})", Program.AppName, fRestante);
             }
 
             private static Icon Icone(MessageBoxIcon icone)

@@ -46,11 +46,11 @@ namespace Garlavel.Servicos
                 }
                 else if (status == 5)
                 {
-                    result = new InfoResult { Mensagem = "Nota está cancelada.", Sucesso = false };
+                    result = new InfoResult { Mensagem = Program.MSG_Nota_Cancelada, Sucesso = false };
                 }
                 else if (!STATUS_AUTORIZADOS.Contains(status))
                 {
-                    result = new InfoResult { Mensagem = "Nota não autorizada.", Sucesso = false };
+                    result = new InfoResult { Mensagem = Program.MSG_Nota_Nao_Autorizada, Sucesso = false };
                 }
                 else
                 {

@@ -4,8 +4,8 @@
 // SOAP 1.1, operação <op xmlns="http://server.nfse.thema.inf.br"><xml>…</xml></op>, SOAPAction
 // "urn:<op>", resposta <opResponse><return>…</return> no mesmo namespace. O XML vai no namespace
 // http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd (leiaute ABRASF 1.0) e as respostas voltam nele.
-// O lote é conferido (esquema do programa, src/Schemas/nfse_<cidade>.xsd, com o namespace trocado
-// para http://www.abrasf.org.br/nfse.xsd; assinatura de cada InfRps e do LoteRps; prestador
+// O lote é conferido (esquema do programa das duas cidades, src/Schemas/nfse_4307708.xsd, com o
+// namespace trocado para http://www.abrasf.org.br/nfse.xsd; assinatura de cada InfRps e do LoteRps; prestador
 // habilitado na cidade) e processado na recepção: cada RPS vira uma NFS-e numerada ano + sequência,
 // que a consulta por RPS, a do lote e o cancelamento acham depois. Cada prefixo guarda o que emitiu
 // no Armazem ("thema-<prefixo>"). O que não dá para processar volta numa ListaMensagemRetorno:
@@ -318,7 +318,8 @@ namespace Prefeituras
             {
                 string raiz = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
                 esquema = new XmlSchemaSet();
-                esquema.Add(NS_ABRASF, Path.Combine(raiz, "src", "Schemas", "nfse_" + cidade + ".xsd"));
+                // as duas cidades têm o mesmo leiaute: o programa leva nfse_4307708.xsd também como nfse_4312401.xsd
+                esquema.Add(NS_ABRASF, Path.Combine(raiz, "src", "Schemas", "nfse_4307708.xsd"));
                 Esquemas[cidade] = esquema;
             }
             return esquema;
