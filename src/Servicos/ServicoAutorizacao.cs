@@ -1343,7 +1343,7 @@ namespace Garlavel.Servicos
 
                         try
                         {
-                            var caminhoXml = GetCaminhoArquivoXml(strNFSe + ".xml");
+                            var caminhoXml = GetCaminhoArquivoXml(string.Format("{0}{1:00000000000}.xml", strNFSe.Substring(0, 4), nNFSe));
                             if (!Directory.Exists(Path.GetDirectoryName(caminhoXml)))
                             {
                                 Directory.CreateDirectory(Path.GetDirectoryName(caminhoXml));
@@ -1519,9 +1519,12 @@ namespace Garlavel.Servicos
                     dbDatabase.Update_NFSe_Erro(this.LinkPrincipal, null);
                     dbDatabase.Update_NFSe_ISS(this.LinkPrincipal, (compNfse.Nfse.InfNfse.Servico.Valores.Aliquota * 100), compNfse.Nfse.InfNfse.Servico.Valores.ValorIss);
                     dbDatabase.Update_NFSe_Emissao(this.LinkPrincipal, compNfse.Nfse.InfNfse.DataEmissao);
+                    // Same year-prefix removal as in the synchronous flow: the leading four
+                    // characters of Numero are dropped before parsing.
+                    int numNFSe = int.Parse(compNfse.Nfse.InfNfse.Numero.Substring(4, compNfse.Nfse.InfNfse.Numero.Length - 4));
                     try
                     {
-                        var caminhoXml = GetCaminhoArquivoXml(compNfse.Nfse.InfNfse.Numero + ".xml");
+                        var caminhoXml = GetCaminhoArquivoXml(string.Format("{0}{1:00000000000}.xml", compNfse.Nfse.InfNfse.Numero.Substring(0, 4), numNFSe));
                         if (!Directory.Exists(Path.GetDirectoryName(caminhoXml)))
                         {
                             Directory.CreateDirectory(Path.GetDirectoryName(caminhoXml));
@@ -1538,9 +1541,6 @@ namespace Garlavel.Servicos
                     catch (Exception)
                     {
                     }
-                    // Same year-prefix removal as in the synchronous flow: the leading four
-                    // characters of Numero are dropped before parsing.
-                    int numNFSe = int.Parse(compNfse.Nfse.InfNfse.Numero.Substring(4, compNfse.Nfse.InfNfse.Numero.Length - 4));
                     result = dbDatabase.Update_Dados_Nota(this.LinkPrincipal, RpsStatus.NFSe_Processada, numNFSe, consLoteEnvio.Protocolo, compNfse.Nfse.InfNfse.CodigoVerificacao);
                 }
             }

@@ -24,8 +24,10 @@ namespace Garlavel.Tests
             Assert.NotEmpty(nota[3]);
             // O ISS vem da NFS-e: base 500 pela alíquota do primeiro item (4%).
             Assert.Equal("20.0", nota[4]);
-            string xml = Path.Combine(Path.GetDirectoryName(banco), "XML", "NFSe", DateTime.Today.ToString("yyyy-MM"), DateTime.Today.Year + nota[1]);
-            Assert.Contains("<CompNfse", File.ReadAllText(xml + ".xml"));
+            string pasta = Path.Combine(Path.GetDirectoryName(banco), "XML", "NFSe", DateTime.Today.ToString("yyyy-MM"));
+            // A NFS-e fica onde o E-MAIL a procura: <aaaa><número com 11 dígitos>.xml.
+            Assert.Contains("<CompNfse", File.ReadAllText(Path.Combine(pasta, string.Format("{0:yyyy}{1:00000000000}.xml", DateTime.Today, long.Parse(nota[1])))));
+            string xml = Path.Combine(pasta, DateTime.Today.Year + nota[1]);
 
             Assert.Equal("301;OK;Processo finalizado com sucesso!", Ambiente.Executar(Ambiente.Linha(banco, 301, "CANCELAR", 3)));
 
