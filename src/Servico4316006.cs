@@ -20,8 +20,8 @@ namespace Garlavel
 
         /// <summary>
         /// Runs certificate selection, XML composition with schema check and signing, then the web
-        /// service call. The returned result keeps Sucesso false on every path, so callers always
-        /// see a failure whatever the service answered.
+        /// service call. The returned result carries the outcome of that call, and stays a failure
+        /// when the call is skipped.
         /// </summary>
         public InfoResult Autorizar()
         {
@@ -74,10 +74,9 @@ namespace Garlavel
                 if (!lote.Sucesso)
                 {
                     // A failed batch resets the note to RPS_NaoProcessado with its returned fields
-                    // cleared, so it can be tried again. The error stored next is fim's text, not
-                    // the batch message.
+                    // cleared, so it can be tried again, and the batch error is stored.
                     db.Update_Dados_Nota(base.LinkPrincipal, RpsStatus.RPS_NaoProcessado, null, null, null, null, null);
-                    db.Update_NFSe_Erro(base.LinkPrincipal, fim.ToString());
+                    db.Update_NFSe_Erro(base.LinkPrincipal, lote.ToString());
                     return lote.ToInfoResult();
                 }
                 this.ShowMess("Autorizando nota...");
@@ -96,6 +95,7 @@ namespace Garlavel
                         Sucesso = false
                     };
                 }
+                result = response.ToInfoResult();
             }
             if (result.Sucesso)
             {
@@ -131,7 +131,7 @@ namespace Garlavel
             ItemResult<DataTable> dados = db.ConsultaDadosNFSeAutorizacao(base.LinkPrincipal, producao);
             // An empty result set is turned into a failure here, so Rows[0] below is only read
             // when at least one row exists.
-            if (dados.Dados.Rows.Count == 0)
+            if (dados.Sucesso && dados.Dados.Rows.Count == 0)
             {
                 dados.Mensagem = "Link não encontrado na base de dados.";
                 dados.Sucesso = false;
@@ -174,7 +174,7 @@ namespace Garlavel
                         tomador.Endereco.Bairro = "-";
                         tomador.Endereco.CodigoMunicipio = base.CodigoCidade;
                         tomador.Endereco.CodigoMunicipioSpecified = true;
-                        tomador.Endereco.Cep = "0000000";
+                        tomador.Endereco.Cep = "00000000";
                         tomador.Endereco.Uf = "RS";
                         tomador.Endereco.Numero = "-";
                         tomador.Endereco.Complemento = "-";
@@ -195,13 +195,13 @@ namespace Garlavel
                         // An empty complement is sent as "." instead of an empty string.
                         rps.InfRps.Tomador.Endereco.Complemento = (item["Endereco_Complemento"].ToString() == string.Empty) ? "." : StringUtil.SemAcentos(item["Endereco_Complemento"].ToString());
                         // Contact data is sent only with an e-mail and at least one phone of 10 or
-                        // more digits. The landline is preferred whenever it is non-empty, even if
-                        // only the mobile passed the length test.
+                        // more digits. The landline is preferred when it passed the length test,
+                        // otherwise the mobile is sent.
                         if (!string.IsNullOrEmpty(item["Email"].ToString()) && ((ServicoBase.GetSomentoUmTelefone(item["Telefone"].ToString()).Length >= 10) || (ServicoBase.GetSomentoUmTelefone(item["Celular"].ToString()).Length >= 10)))
                         {
                             rps.InfRps.Tomador.Contato = new tcContato();
                             rps.InfRps.Tomador.Contato.Email = item["Email"].ToString();
-                            if (string.IsNullOrEmpty(item["Telefone"].ToString()))
+                            if (ServicoBase.GetSomentoUmTelefone(item["Telefone"].ToString()).Length < 10)
                             {
                                 rps.InfRps.Tomador.Contato.Telefone = ServicoBase.GetSomentoUmTelefone(item["Celular"].ToString());
                             }
@@ -211,7 +211,7 @@ namespace Garlavel
                             }
                         }
                         rps.InfRps.Tomador.IdentificacaoTomador = new tcIdentificacaoTomador();
-                        // A company CNPJ wins over the personal Cic; both go into the Cnpj field.
+                        // A company CNPJ wins over the personal Cic, which goes into the Cpf field.
                         if (!string.IsNullOrEmpty(item["CNPJ"].ToString()))
                         {
                             rps.InfRps.Tomador.IdentificacaoTomador.CpfCnpj = new tcCpfCnpj {
@@ -221,7 +221,7 @@ namespace Garlavel
                         else
                         {
                             rps.InfRps.Tomador.IdentificacaoTomador.CpfCnpj = new tcCpfCnpj {
-                                Cnpj = item["Cic"].ToString()
+                                Cpf = item["Cic"].ToString()
                             };
                         }
                         // The RG column doubles as a municipal registration when it contains "IM";
@@ -260,9 +260,7 @@ namespace Garlavel
                     if (DecimalUtil.ToDecimal(item["INSS"]) > 0M)
                     {
                         rps.InfRps.Servico.Valores.ValorInss = DecimalUtil.ToDecimal(item["INSS"]);
-                        // INSS is filled in but its Specified flag stays false, so the serializer
-                        // leaves it out of the XML.
-                        rps.InfRps.Servico.Valores.ValorInssSpecified = false;
+                        rps.InfRps.Servico.Valores.ValorInssSpecified = true;
                     }
                     rps.InfRps.Servico.Valores.ValorCsll = new decimal(0);
                     rps.InfRps.Servico.Valores.ValorCsllSpecified = true;
@@ -273,9 +271,8 @@ namespace Garlavel
                     if (Config.Atual.SimplesNacional)
                     {
                         rps.InfRps.OptanteSimplesNacional = 1;
-                        // Convert.ToDecimal throws on a DBNull rate here, before the IsNull check
-                        // on the next lines is reached.
-                        if (Convert.ToDecimal(item["Aliquota_ISS"]) > 0M)
+                        // A null rate counts as 0 here.
+                        if (DecimalUtil.ToDecimal(item["Aliquota_ISS"]) > 0M)
                         {
                             rps.InfRps.Servico.Valores.ValorIss = DecimalUtil.ToDecimal(item["Valor_ISS"]);
                             rps.InfRps.Servico.Valores.ValorIssSpecified = true;
@@ -364,6 +361,7 @@ namespace Garlavel
             else
             {
                 result.Codigo = "ERRO-DB";
+                result.Mensagem = dados.Mensagem;
                 result.Sucesso = false;
             }
             return result;
