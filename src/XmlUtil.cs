@@ -9,9 +9,10 @@ namespace Garlavel
     public partial class XmlUtil
     {
         /// <summary>
-        /// Shared by every call to Validar and filled by the static handler, so concurrent
-        /// validations mix their results.
+        /// Filled by the static handler; each thread has its own, so concurrent validations keep
+        /// their results apart.
         /// </summary>
+        [ThreadStatic]
         private static String fResultado;
 
         public static String GetXML(object obj, String nameSpacePadrao = "", Encoding encoding = null)
@@ -113,8 +114,10 @@ namespace Garlavel
                     // Stripping the prefix after remapping its declaration leaves the elements in
                     // the default namespace; the order of these replacements matters, since the
                     // prefix declaration must be rewritten before the prefix is removed.
-                    xml = xml.Replace("ii:", "");
-                    xml = xml.Replace("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", "xmlns=\"http://www.abrasf.org.br/nfse.xsd\"");
+                    xml = xml.Replace("<ii:", "<").Replace("</ii:", "</");
+                    // A tag that declares xsi and no default namespace gets the default one beside
+                    // it; the xsi declaration stays for the xsi: attributes.
+                    xml = System.Text.RegularExpressions.Regex.Replace(xml, "<(?![^<>]*xmlns=\")([^<>]*)xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", "<$1xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"");
                     
                     try
                     {
