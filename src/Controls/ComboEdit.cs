@@ -92,15 +92,15 @@ namespace Garlavel.Controls {
             // arrow stays visible.
             tmpDisable.Location = new Point(2, 2);
 
-            // Resizes only when the label is already larger than the inset, so a tiny label is
-            // never set to a zero or negative size.
-            if (tmpDisable.Height > 4) {
+            // Resizes only when the control is larger than the inset, so the label is never set
+            // to a zero or negative size.
+            if (this.Height > 4) {
 
                 tmpDisable.Height = this.Height - 4;
 
             }
 
-            if (tmpDisable.Width > 21) {
+            if (this.Width > 21) {
 
                 tmpDisable.Width = this.Width - 21;
 
@@ -259,10 +259,10 @@ namespace Garlavel.Controls {
 
                             try {
 
-                                // Unbound or non-DataView lists match on each item's ToString().
+                                // Unbound or non-DataView lists match on each item's displayed text.
                                 for (int i = 0; i < Items.Count; i++) {
 
-                                    if (Items[i].ToString().ToUpper().StartsWith(fFiltro.ToUpper())) {
+                                    if (GetItemText(Items[i]).ToUpper().StartsWith(fFiltro.ToUpper())) {
 
                                         SelectedIndex = i;
 

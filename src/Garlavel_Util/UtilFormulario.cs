@@ -42,10 +42,9 @@ namespace Garlavel.Garlavel_Util
                     }
 
 
-                    // Children are styled with the fixed defaults, not with the arguments passed
-                    // to this call.
+                    // Children are styled with the arguments passed to this call.
                     if (c.HasChildren)
-                        PadronizarControles(c, "Segoe UI", 8, FontStyle.Regular, false);
+                        PadronizarControles(c, nomeFonte, tamanhoFonte, style, usarCompatibilidade);
                 }
             }
         }
