@@ -363,7 +363,7 @@ namespace Garlavel
         {
             //// garante que os parametros necessários, estão preenchidos
             string[] Param0 = args[0].Split(';');
-            if (Param0.Length < 6)
+            if (Param0.Length < (args[0].ToUpper().Contains("SERVICOS.MDB") ? 9 : 7))
             {
                 EnviarMensagemERRO(0, ERRO_Quantidade_Parametros);
                 return;
@@ -453,11 +453,12 @@ namespace Garlavel
             #endregion
 
             Lic.Load(Param0[p7]);
+            int link = string.IsNullOrEmpty(Links[0]) ? 0 : int.Parse(Links[0]); //// link vazio responde com 0
 
             //## validar se operação está disponível para o sistema
             if (servico == null)
             {
-                EnviarMensagemFALHA(int.Parse(Links[0]), string.Format(ERRO_Suporte_Operacao, Param0[p5]));
+                EnviarMensagemFALHA(link, string.Format(ERRO_Suporte_Operacao, Param0[p5]));
                 return;
             }
 
@@ -468,26 +469,26 @@ namespace Garlavel
                 //validar se a Licença não possui os dados cadastrados (tag Dados_Licenca)
                 if (string.IsNullOrEmpty(Lic.Cidade.Trim()) || Lic.Cidade.Length <= 2)
                 {
-                    EnviarMensagemFALHA(int.Parse(Links[0]), string.Format(ERRO_Dados_Licenca, Lic.Cidade));
+                    EnviarMensagemFALHA(link, string.Format(ERRO_Dados_Licenca, Lic.Cidade));
                     return;
                 }
 
                 // Validar se não foi entrada antes porque não foi possível encontrar a cidade //! garante que não vai executar nenhuma instrução mais abaixo
                 if (!File.Exists(servico.GetCaminhoArquivoXSD(false))) //// verifica se o arquivo .xsd da cidade existe
                 {
-                    EnviarMensagemERRO(int.Parse(Links[0]), string.Format(ERRO_Arquivo_XSD, servico.GetCaminhoArquivoXSD(false)));
+                    EnviarMensagemERRO(link, string.Format(ERRO_Arquivo_XSD, servico.GetCaminhoArquivoXSD(false)));
                     return;
                 }
                 else
                 {
-                    EnviarMensagemERRO(int.Parse(Links[0]), string.Format(ERRO_Cidade_Suporte, Lic.Cidade));
+                    EnviarMensagemERRO(link, string.Format(ERRO_Cidade_Suporte, Lic.Cidade));
                     return;
                 }
             }
 
             if (Links.Length > 0)
             {
-                servico.LinkPrincipal = System.Convert.ToInt32(Links[0]);
+                servico.LinkPrincipal = link;
             }
 
             if (Links.Length > 1)
