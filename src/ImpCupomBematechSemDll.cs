@@ -57,6 +57,11 @@ namespace Garlavel
 
                 FinalizarCupom();
             }
+            else
+            {
+                vResult.Sucesso = false;
+                vResult.Mensagem = String.Format("Não foi possível abrir a impressora [{0}].", Impressora);
+            }
 
             return vResult;
         }

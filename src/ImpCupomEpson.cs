@@ -21,7 +21,6 @@ namespace Garlavel
             // A fresh driver each call, because FinalizarCupom closes the previous one.
             fPrinter = new DriverPrinter();
 
-            // If the printer cannot be opened nothing prints, yet Sucesso stays true.
             if (fPrinter.OpenPrinter(this.Impressora))
             {
                 string controle = "";
@@ -48,6 +47,11 @@ namespace Garlavel
                 }
 
                 FinalizarCupom();
+            }
+            else
+            {
+                resul.Sucesso = false;
+                resul.Mensagem = string.Format("Não foi possível abrir a impressora [{0}].", this.Impressora);
             }
             
             return resul;

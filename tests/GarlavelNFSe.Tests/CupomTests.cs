@@ -41,10 +41,13 @@ namespace Garlavel.Tests
         [InlineData(12, 104, "CUPOM", "\u001bz\u0001Numero:                                       57\n")]
         [InlineData(13, 104, null, "104;ERRO;Sem suporta para impressão utilizando o modelo [Cód.: 13].")]
         [InlineData(0, 101, null, "101;ERRO;Nota não autorizada.")]
-        public void ModeloEscolheAImpressora(int modelo, int link, string arquivo, string esperado)
+        [InlineData(0, 104, null, "104;ERRO;Não foi possível abrir a impressora [].", "")]
+        [InlineData(3, 104, null, "104;ERRO;Não foi possível abrir a impressora [].", "")]
+        [InlineData(9, 104, null, "104;ERRO;Não foi possível abrir a impressora [].", "")]
+        public void ModeloEscolheAImpressora(int modelo, int link, string arquivo, string esperado, string impressora = "CUPOM")
         {
             string pasta;
-            string resposta = Imprimir(link, "[Cupom]\nModelo=" + modelo + "\nImpressora=CUPOM\nPorta=COM1\nColunas=48\n", out pasta);
+            string resposta = Imprimir(link, "[Cupom]\nModelo=" + modelo + "\nImpressora=" + impressora + "\nPorta=COM1\nColunas=48\n", out pasta);
 
             if (arquivo == null)
             {
@@ -57,5 +60,6 @@ namespace Garlavel.Tests
                 Assert.Contains(esperado, File.ReadAllText(Path.Combine(pasta, arquivo), System.Text.Encoding.GetEncoding(28591)));
             }
         }
+
     }
 }
