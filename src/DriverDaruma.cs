@@ -47,10 +47,10 @@ namespace Garlavel
             return (iRetorno == 1);
         }
 
-        public void PrintLine(string linha)
+        public bool PrintLine(string linha)
 		{
-            // The return code of the print call is discarded, so a failed line goes unreported.
-            iImprimirTexto_DUAL_DarumaFramework(linha, 0);
+            int iRetorno = iImprimirTexto_DUAL_DarumaFramework(linha, 0);
+            return (iRetorno == 1);
         }
         public bool Guilhotina(int habilitar)
         {            

@@ -58,6 +58,8 @@ namespace Garlavel
                     // lines, but FinalizarCupom still runs.
                     if (!fPrinter.PrintLine(vInverso + StringUtil.SemAcentos(vTexto) + Environment.NewLine))
                     {
+                        vResult.Sucesso = false;
+                        vResult.Mensagem = String.Format("Problemas ao imprimir na porta de comunicação {0}.", Porta);
                         break;
                     }
                 }

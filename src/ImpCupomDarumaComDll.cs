@@ -55,7 +55,11 @@ namespace Garlavel
                 foreach (String vTexto in linhas)
                 {
                     // The trailing "<l></l>" ends each line.
-                    fPrinter.PrintLine(vEspacoPadrao + vInverso + StringUtil.SemAcentos(vTexto) + vInversoEnd + "<l></l>");
+                    if (!fPrinter.PrintLine(vEspacoPadrao + vInverso + StringUtil.SemAcentos(vTexto) + vInversoEnd + "<l></l>"))
+                    {
+                        vResult.Sucesso = false;
+                        vResult.Mensagem = String.Format("Problemas ao imprimir na porta de comunicação {0}.", Porta);
+                    }
                 }
 
 

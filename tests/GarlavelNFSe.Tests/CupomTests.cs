@@ -10,7 +10,7 @@ namespace Garlavel.Tests
     /// </summary>
     public class CupomTests
     {
-        static string Imprimir(int link, string ini, out string pasta)
+        static string Imprimir(int link, string ini, out string pasta, string semPapel = null)
         {
             string banco = Ambiente.CriarBanco(1);
             if (ini != null)
@@ -19,6 +19,11 @@ namespace Garlavel.Tests
             }
             pasta = Path.Combine(Path.GetDirectoryName(banco), "impressoras");
             Environment.SetEnvironmentVariable("GARLAVEL_IMPRESSORAS", pasta);
+            if (semPapel != null)
+            {
+                // A porta abre, mas o stand-in não consegue gravar nada nela.
+                Directory.CreateDirectory(Path.Combine(pasta, semPapel));
+            }
             return Ambiente.Executar(Ambiente.Linha(banco, link, "CUPOM", 1));
         }
 
@@ -61,5 +66,15 @@ namespace Garlavel.Tests
             }
         }
 
+        [Theory]
+        [InlineData(1)]
+        [InlineData(7)]
+        public void PortaQueNaoImprimeDaErro(int modelo)
+        {
+            string pasta;
+            string resposta = Imprimir(104, "[Cupom]\nModelo=" + modelo + "\nImpressora=CUPOM\nPorta=COM1\nColunas=48\n", out pasta, "COM1");
+
+            Assert.Equal("104;ERRO;Problemas ao imprimir na porta de comunicação COM1.", resposta);
+        }
     }
 }
