@@ -95,8 +95,7 @@ namespace Garlavel
 
 		public void PrintLines(int count)
 		{
-			// Uses <=, so count + 1 blank lines are written; a count of 0 still writes one.
-			for (int i = 0; i <= count; i++)
+			for (int i = 0; i < count; i++)
 			{
                 PrintLine("", true);
 			}
