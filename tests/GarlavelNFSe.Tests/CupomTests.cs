@@ -10,7 +10,7 @@ namespace Garlavel.Tests
     /// </summary>
     public class CupomTests
     {
-        static string Imprimir(int link, string ini, out string pasta)
+        static string Imprimir(int link, string ini, out string pasta, string semPapel = null)
         {
             string banco = Ambiente.CriarBanco(1);
             if (ini != null)
@@ -19,6 +19,11 @@ namespace Garlavel.Tests
             }
             pasta = Path.Combine(Path.GetDirectoryName(banco), "impressoras");
             Environment.SetEnvironmentVariable("GARLAVEL_IMPRESSORAS", pasta);
+            if (semPapel != null)
+            {
+                // A porta abre, mas o stand-in não consegue gravar nada nela.
+                Directory.CreateDirectory(Path.Combine(pasta, semPapel));
+            }
             return Ambiente.Executar(Ambiente.Linha(banco, link, "CUPOM", 1));
         }
 
@@ -41,10 +46,13 @@ namespace Garlavel.Tests
         [InlineData(12, 104, "CUPOM", "\u001bz\u0001Numero:                                       57\n")]
         [InlineData(13, 104, null, "104;ERRO;Sem suporta para impressão utilizando o modelo [Cód.: 13].")]
         [InlineData(0, 101, null, "101;ERRO;Nota não autorizada.")]
-        public void ModeloEscolheAImpressora(int modelo, int link, string arquivo, string esperado)
+        [InlineData(0, 104, null, "104;ERRO;Não foi possível abrir a impressora [].", "")]
+        [InlineData(3, 104, null, "104;ERRO;Não foi possível abrir a impressora [].", "")]
+        [InlineData(9, 104, null, "104;ERRO;Não foi possível abrir a impressora [].", "")]
+        public void ModeloEscolheAImpressora(int modelo, int link, string arquivo, string esperado, string impressora = "CUPOM")
         {
             string pasta;
-            string resposta = Imprimir(link, "[Cupom]\nModelo=" + modelo + "\nImpressora=CUPOM\nPorta=COM1\nColunas=48\n", out pasta);
+            string resposta = Imprimir(link, "[Cupom]\nModelo=" + modelo + "\nImpressora=" + impressora + "\nPorta=COM1\nColunas=48\n", out pasta);
 
             if (arquivo == null)
             {
@@ -56,6 +64,17 @@ namespace Garlavel.Tests
                 Assert.EndsWith(";OK;Processo finalizado com sucesso!", resposta);
                 Assert.Contains(esperado, File.ReadAllText(Path.Combine(pasta, arquivo), System.Text.Encoding.GetEncoding(28591)));
             }
+        }
+
+        [Theory]
+        [InlineData(1)]
+        [InlineData(7)]
+        public void PortaQueNaoImprimeDaErro(int modelo)
+        {
+            string pasta;
+            string resposta = Imprimir(104, "[Cupom]\nModelo=" + modelo + "\nImpressora=CUPOM\nPorta=COM1\nColunas=48\n", out pasta, "COM1");
+
+            Assert.Equal("104;ERRO;Problemas ao imprimir na porta de comunicação COM1.", resposta);
         }
     }
 }
