@@ -459,13 +459,13 @@ namespace Garlavel.Db
                                 {
                                     Descricao = StringUtil.SemAcentos(rw["ServicoDescricao"].ToString()),
                                     Codigo = rw["SubItemListaServicos"].ToString(),
-                                    Aliquota = Utils.DecimalUtil.ToDecimal(dt.Dados.Rows[0]["AliquotaISS"]),
+                                    Aliquota = Utils.DecimalUtil.ToDecimal(rw["AliquotaISS"]),
                                     Produtos = ConsultaListaProdutosPeloItemListaServicos(cBase, link, rw["Lista_Servico"].ToString())
                                 });
                             }
 
                             // Only the first grouped row receives the ListaServicos.dll override,
-                            // and the note-level fields are read from it.
+                            // and the note-level fields other than the values are read from it.
                             var scd = ConsultaServicoDll(dt.Dados.Rows[0]["CodigoTributacaoMunicipal"].ToString());
                             if (scd != null)
                             {
@@ -601,17 +601,18 @@ namespace Garlavel.Db
 
                             r.Dados.NaturezaOperacao = "Tributação no município";
 
-                            r.Dados.ValorServicos = Utils.DecimalUtil.ToDecimal(dt.Dados.Rows[0]["ValorServicos"]);
-                            r.Dados.ValorRetencaoCOFINS = Utils.DecimalUtil.ToDecimal(dt.Dados.Rows[0]["ValorRetencaoCOFINS"]);
-                            r.Dados.ValorRetencaoPIS = Utils.DecimalUtil.ToDecimal(dt.Dados.Rows[0]["ValorRetencaoPIS"]);
-                            r.Dados.ValorRetencaoINSS = Utils.DecimalUtil.ToDecimal(dt.Dados.Rows[0]["ValorRetencaoINSS"]);
+                            // The values of the note are the sums of its list-service groups.
+                            r.Dados.ValorServicos = dt.Dados.AsEnumerable().Sum(rw => Utils.DecimalUtil.ToDecimal(rw["ValorServicos"]));
+                            r.Dados.ValorRetencaoCOFINS = dt.Dados.AsEnumerable().Sum(rw => Utils.DecimalUtil.ToDecimal(rw["ValorRetencaoCOFINS"]));
+                            r.Dados.ValorRetencaoPIS = dt.Dados.AsEnumerable().Sum(rw => Utils.DecimalUtil.ToDecimal(rw["ValorRetencaoPIS"]));
+                            r.Dados.ValorRetencaoINSS = dt.Dados.AsEnumerable().Sum(rw => Utils.DecimalUtil.ToDecimal(rw["ValorRetencaoINSS"]));
 
-                            r.Dados.ValorBaseISS = Utils.DecimalUtil.ToDecimal(dt.Dados.Rows[0]["ValorBaseISS"]);
+                            r.Dados.ValorBaseISS = dt.Dados.AsEnumerable().Sum(rw => Utils.DecimalUtil.ToDecimal(rw["ValorBaseISS"]));
                             r.Dados.AliquotaISS = Utils.DecimalUtil.ToDecimal(dt.Dados.Rows[0]["AliquotaISS"]);
-                            r.Dados.ValorISS = Utils.DecimalUtil.ToDecimal(dt.Dados.Rows[0]["ValorISS"]);
+                            r.Dados.ValorISS = dt.Dados.AsEnumerable().Sum(rw => Utils.DecimalUtil.ToDecimal(rw["ValorISS"]));
                             // The grouped query exposes the summed retention as
                             // Valor_Rateio_Retencao.
-                            r.Dados.ValorRetencaoISS = Utils.DecimalUtil.ToDecimal(dt.Dados.Rows[0]["Valor_Rateio_Retencao"]);
+                            r.Dados.ValorRetencaoISS = dt.Dados.AsEnumerable().Sum(rw => Utils.DecimalUtil.ToDecimal(rw["Valor_Rateio_Retencao"]));
 
                             r.Dados.ListaTributosAproximados = getListaTributosAproximados(s.Replace(".", ""), r.Dados.ValorServicos);
 

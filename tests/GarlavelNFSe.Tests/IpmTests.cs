@@ -33,6 +33,8 @@ namespace Garlavel.Tests
             Assert.StartsWith(DateTime.Today.ToString("yyyy-MM-dd"), nota[3]);
             string xml = Path.Combine(Path.GetDirectoryName(banco), "XML", "NFSe", DateTime.Today.ToString("yyyy-MM"), DateTime.Today.Year + nota[1].PadLeft(11, '0'));
             Assert.Contains("<cod_verificador_autenticidade>" + nota[2] + "<", File.ReadAllText(xml + ".xml"));
+            // O DANFSE traz o valor da nota inteira, somados os itens de listas diferentes (1.000,00).
+            Assert.Contains("R$ 1.000,00", Ambiente.Rodar("pdftotext", string.Format("\"{0}.pdf\" -", xml)));
 
             Assert.Equal(link + ";OK;Processo finalizado com sucesso!", Ambiente.Executar(Ambiente.Linha(banco, link, "CANCELAR", unidade)));
             Assert.Equal("5", Ambiente.Consultar(banco, "SELECT StatusNFe FROM Tabela_Nota1 WHERE Link = " + link));
