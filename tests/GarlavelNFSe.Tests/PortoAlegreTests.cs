@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Garlavel.Tests
@@ -35,6 +36,10 @@ namespace Garlavel.Tests
             string xml = Path.Combine(Path.GetDirectoryName(banco), "XML", "NFSe", DateTime.Today.ToString("yyyy-MM"), DateTime.Today.Year + nota[1].PadLeft(11, '0'));
             Assert.Contains("<CodigoVerificacao>" + nota[3] + "<", File.ReadAllText(xml + ".xml"));
             Assert.True(File.Exists(xml + ".pdf"));
+            // O DANFSE traz a base da nota inteira e o IR retido, como a NFS-e: 1000 - 6,50 - 30 - 15.
+            string danfe = Regex.Replace(Ambiente.Rodar("pdftotext", string.Format("-layout \"{0}.pdf\" -", xml)), @"\s+", " ");
+            Assert.Contains("R$ 1.000,00 4,00% R$ 40,00", danfe);
+            Assert.Contains("R$ 15,00 R$ 0,00 R$ 0,00 R$ 51,50 R$ 948,50", danfe);
 
             Assert.Equal("101" + OK, Ambiente.Executar(Ambiente.Linha(banco, 101, "CANCELAR", 1)));
             Assert.Equal("5", Ambiente.Consultar(banco, "SELECT StatusNFe FROM Tabela_Nota1 WHERE Link = 101"));
