@@ -1600,9 +1600,12 @@ WHERE Tabela_Nota1.Link = {0}";
             string file = System.IO.Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "IBPTax.dll");
             if (File.Exists(file))
             {
-                DbSql cBase = new DbSql(file);
-                // The code is compared unquoted, and only rows with Tabela = 2 are used.
-                ItemResult<DataTable> r = cBase.FillResult(string.Format("SELECT * FROM TBL_IBPT WHERE Codigo = {0} AND Tabela = 2", codigo));
+                ItemResult<DataTable> r;
+                using (DbSql cBase = new DbSql(file))
+                {
+                    // The code is compared unquoted, and only rows with Tabela = 2 are used.
+                    r = cBase.FillResult(string.Format("SELECT * FROM TBL_IBPT WHERE Codigo = {0} AND Tabela = 2", codigo));
+                }
                 if (r.Sucesso && r.Dados.Rows.Count > 0)
                 {
                     // Each rate is used only when its column exists and is above zero, so a
