@@ -219,7 +219,7 @@ namespace Garlavel {
 
             get {
 
-                return this.ValorServicos - this.ValorRetencaoTotal;
+                return this.ValorServicos - this.ValorRetencaoTotal - this.ValorDescontos - this.ValorDescontoIncondicionado;
 
             }
 
