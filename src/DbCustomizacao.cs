@@ -253,7 +253,7 @@ namespace Garlavel
 
             using (DbSql conn = new DbSql())
             {
-                for (int i = 1; i <= 2; i++)
+                for (int i = 1; i <= 2 && !sucesso; i++)
                 {
 
                     string comando = String.Format(@"SELECT Codigo, Nome, Gerente, Vendedor, Senha FROM TABELA_FUN 
