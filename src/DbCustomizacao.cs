@@ -125,8 +125,8 @@ namespace Garlavel
         public bool ValidarMestre(string senha)
         {
             bool confere = false;
-            //Senha dia
-            if (senha == GetSenhaDia())
+            //Senha dia, só onde a configuração SenhaDia = SIM a permite
+            if (senha == GetSenhaDia() && System.Configuration.ConfigurationManager.AppSettings["SenhaDia"] == "SIM")
             {
                 confere = true;
             }
