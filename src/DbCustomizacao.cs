@@ -125,8 +125,8 @@ namespace Garlavel
         public bool ValidarMestre(string senha)
         {
             bool confere = false;
-            //Senha dia
-            if (senha == GetSenhaDia())
+            //Senha dia, só onde a configuração SenhaDia = SIM a permite
+            if (senha == GetSenhaDia() && System.Configuration.ConfigurationManager.AppSettings["SenhaDia"] == "SIM")
             {
                 confere = true;
             }
@@ -253,7 +253,7 @@ namespace Garlavel
 
             using (DbSql conn = new DbSql())
             {
-                for (int i = 1; i <= 2; i++)
+                for (int i = 1; i <= 2 && !sucesso; i++)
                 {
 
                     string comando = String.Format(@"SELECT Codigo, Nome, Gerente, Vendedor, Senha FROM TABELA_FUN 
