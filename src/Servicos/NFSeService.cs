@@ -96,18 +96,18 @@ namespace Garlavel.Servicos
 			// GetXML does, with no prefix.
 			xml = xml.Replace("xmlns=\"http://www.abrasf.org.br/nfse.xsd\"", "xmlns=\"http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd\"");
 
-			var consulta = (ItemResult<string>)null;
+			var consulta = new ItemResult<string>();
 			try
 			{
 				consulta = consultarLoteRps(xml);
 			}
 			catch (Exception e)
 			{
-				result.Codigo = "ERRO-WS";
-				result.Mensagem = e.Message;
+				consulta.Codigo = "ERRO-WS";
+				consulta.Mensagem = e.Message;
 			}
-			// consulta is only assigned when consultarLoteRps returns. The result codes set in the
-			// catch are later overwritten by result.From(consulta).
+			// A call that throws leaves its code and message in consulta, and result.From(consulta)
+			// copies them.
 			if (consulta.Sucesso)
 			{
 				xml = consulta.Dados;
@@ -149,15 +149,15 @@ namespace Garlavel.Servicos
 
 			xml = GetXML(DADOS);
 
-			var consulta = (ItemResult<string>)null;
+			var consulta = new ItemResult<string>();
 			try
 			{
 				consulta = ConsultarSituacaoLoteRps(xml);
 			}
 			catch (Exception e)
 			{
-				result.Codigo = "ERRO-WS";
-				result.Mensagem = e.Message;
+				consulta.Codigo = "ERRO-WS";
+				consulta.Mensagem = e.Message;
 			}
 			if (consulta.Sucesso)
 			{
@@ -202,7 +202,7 @@ namespace Garlavel.Servicos
 
 			var fXMLEnvio = (string)null;
 
-			var consulta = (ItemResult<string>)null;
+			var consulta = new ItemResult<string>();
 			try
 			{
 				// The operation name is looked up by reflection and is case-sensitive. It has to
@@ -211,8 +211,8 @@ namespace Garlavel.Servicos
 			}
 			catch (Exception e)
 			{
-				result.Codigo = "ERRO-WS";
-				result.Mensagem = e.Message;
+				consulta.Codigo = "ERRO-WS";
+				consulta.Mensagem = e.Message;
 			}
 			if (consulta.Sucesso)
 			{
@@ -266,7 +266,7 @@ namespace Garlavel.Servicos
 					{
 						var _xmlPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(DbSql.ArquivoPadrao), "LOGs");
 
-						_xmlPath = System.IO.Path.Combine(_xmlPath, "ConsultarNfseResposta_" + DADOS.IdentificacaoRps.Numero + ".xml");
+						_xmlPath = System.IO.Path.Combine(_xmlPath, "ConsultarNfseEnvio_" + DADOS.IdentificacaoRps.Numero + ".xml");
 
 						System.IO.File.WriteAllText(_xmlPath, fXML);
 
@@ -274,7 +274,7 @@ namespace Garlavel.Servicos
 						{
 							_xmlPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(DbSql.ArquivoPadrao), "LOGs");
 
-							_xmlPath = System.IO.Path.Combine(_xmlPath, "ConsultarNfseEnvio_" + DADOS.IdentificacaoRps.Numero + ".xml");
+							_xmlPath = System.IO.Path.Combine(_xmlPath, "ConsultarNfseResposta_" + DADOS.IdentificacaoRps.Numero + ".xml");
 
 							System.IO.File.WriteAllText(_xmlPath, fXMLEnvio);
 						}
@@ -304,7 +304,7 @@ namespace Garlavel.Servicos
 			var result = new ItemResult<EnviarLoteRpsResposta>();
 			result.Sucesso = false;
 
-			var envio = (ItemResult<string>)null;
+			var envio = new ItemResult<string>();
 			try
 			{
 				// Both proxies are disposed here. RemoteInvokeGeracao disposes the generation
@@ -316,8 +316,8 @@ namespace Garlavel.Servicos
 			}
 			catch (Exception e)
 			{
-				result.Codigo = "ERRO-WS";
-				result.Mensagem = e.Message;
+				envio.Codigo = "ERRO-WS";
+				envio.Mensagem = e.Message;
 			}
 			if (envio.Sucesso)
 			{
@@ -370,7 +370,7 @@ namespace Garlavel.Servicos
 
 			xml = GetXML(DADOS);
 
-			var envio = (ItemResult<string>)null;
+			var envio = new ItemResult<string>();
 			try
 			{
 				if (ServiceObjectConsulta != null) ServiceObjectConsulta.Dispose();
@@ -380,8 +380,8 @@ namespace Garlavel.Servicos
 			}
 			catch (Exception e)
 			{
-				result.Codigo = "ERRO-WS";
-				result.Mensagem = e.Message;
+				envio.Codigo = "ERRO-WS";
+				envio.Mensagem = e.Message;
 			}
 			if (envio.Sucesso)
 			{
@@ -988,7 +988,7 @@ namespace Garlavel.Servicos
 
 								result.Dados = methodInfoConsultar.Invoke(ServiceObjectConsulta, new object[1] { nfseDadosMsg }).ToString();
 							}
-							else if (CodigoIBGE == 4307708 || CodigoIBGE == 4312401 || CodigoIBGE == 4313508)
+							else if (CodigoIBGE == 4307708 || CodigoIBGE == 4312401 || CodigoIBGE == 4313508 || CodigoIBGE == 4302105)
 							{
 								nfseDadosMsg = nfseDadosMsg.Replace("xmlns=\"http://www.abrasf.org.br/nfse.xsd\"", "xmlns=\"http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd\"");
 
@@ -1094,11 +1094,11 @@ namespace Garlavel.Servicos
 
 								result.Dados = methodInfoConsultar.Invoke(ServiceObjectGeracao, new object[1] { nfseDadosMsg }).ToString();
 							}
-							else if (CodigoIBGE == 4313508)
+							else if (CodigoIBGE == 4313508 || CodigoIBGE == 4302105)
 							{
-								// For 4313508, operations whose name contains "CANCELA" keep the
-								// nfse.xsd namespace. All other operations get the ABRASF/arquivos
-								// namespace.
+								// For 4313508 and 4302105, operations whose name contains "CANCELA"
+								// keep the nfse.xsd namespace. All other operations get the
+								// ABRASF/arquivos namespace.
 								if (!methodInfoConsultar.Name.ToUpper().Contains("CANCELA"))
 								{
 									nfseDadosMsg = nfseDadosMsg.Replace("xmlns=\"http://www.abrasf.org.br/nfse.xsd\"", "xmlns=\"http://www.abrasf.org.br/ABRASF/arquivos/nfse.xsd\"");
@@ -1752,15 +1752,15 @@ namespace Garlavel.Servicos
 
 			xml = GetXML(DADOS);
 
-			var consulta = (ItemResult<string>)null;
+			var consulta = new ItemResult<string>();
 			try
 			{
 				consulta = ConsultarLoteRps(xml);
 			}
 			catch (Exception e)
 			{
-				result.Codigo = "ERRO-WS";
-				result.Mensagem = e.Message;
+				consulta.Codigo = "ERRO-WS";
+				consulta.Mensagem = e.Message;
 			}
 			if (consulta.Sucesso)
 			{
@@ -1797,15 +1797,15 @@ namespace Garlavel.Servicos
 
 			xml = GetXML(DADOS);
 
-			var consulta = (ItemResult<string>)null;
+			var consulta = new ItemResult<string>();
 			try
 			{
 				consulta = ConsultarSituacaoLoteRps(xml);
 			}
 			catch (Exception e)
 			{
-				result.Codigo = "ERRO-WS";
-				result.Mensagem = e.Message;
+				consulta.Codigo = "ERRO-WS";
+				consulta.Mensagem = e.Message;
 			}
 			if (consulta.Sucesso)
 			{
@@ -1846,15 +1846,15 @@ namespace Garlavel.Servicos
 
 			var fXMLEnvio = (string)null;
 
-			var consulta = (ItemResult<string>)null;
+			var consulta = new ItemResult<string>();
 			try
 			{
 				consulta = GerarNfse(xml);
 			}
 			catch (Exception e)
 			{
-				result.Codigo = "ERRO-WS";
-				result.Mensagem = e.Message;
+				consulta.Codigo = "ERRO-WS";
+				consulta.Mensagem = e.Message;
 			}
 			if (consulta.Sucesso)
 			{
@@ -1940,15 +1940,15 @@ namespace Garlavel.Servicos
 
 			xml = GetXML(DADOS);
 
-			var envio = (ItemResult<string>)null;
+			var envio = new ItemResult<string>();
 			try
 			{
 				envio = RecepcionarLoteRps(xml);
 			}
 			catch (Exception e)
 			{
-				result.Codigo = "ERRO-WS";
-				result.Mensagem = e.Message;
+				envio.Codigo = "ERRO-WS";
+				envio.Mensagem = e.Message;
 			}
 			if (envio.Sucesso)
 			{
@@ -1995,15 +1995,15 @@ namespace Garlavel.Servicos
 
 			xml = GetXML(DADOS);
 
-			var consulta = (ItemResult<string>)null;
+			var consulta = new ItemResult<string>();
 			try
 			{
 				consulta = CancelarNfse(xml);
 			}
 			catch (Exception e)
 			{
-				result.Codigo = "ERRO-WS";
-				result.Mensagem = e.Message;
+				consulta.Codigo = "ERRO-WS";
+				consulta.Mensagem = e.Message;
 			}
 			if (consulta.Sucesso)
 			{
@@ -2398,7 +2398,7 @@ namespace Garlavel.Servicos
 			xml = GetXML(DADOS);
 
 
-			var consulta = (ItemResult<string>)null;
+			var consulta = new ItemResult<string>();
 			try
 			{
 				// The batch query for 4313201 goes through the ConsultarSituacaoLoteRps operation.
@@ -2406,8 +2406,8 @@ namespace Garlavel.Servicos
 			}
 			catch (Exception e)
 			{
-				result.Codigo = "ERRO-WS";
-				result.Mensagem = e.Message;
+				consulta.Codigo = "ERRO-WS";
+				consulta.Mensagem = e.Message;
 			}
 			if (consulta.Sucesso)
 			{
@@ -2441,15 +2441,15 @@ namespace Garlavel.Servicos
 			xml = GetXML(DADOS);
 
 
-			var consulta = (ItemResult<string>)null;
+			var consulta = new ItemResult<string>();
 			try
 			{
 				consulta = RemoteInvokeConsulta(xml, "ConsultarNfsePorRps");
 			}
 			catch (Exception e)
 			{
-				result.Codigo = "ERRO-WS";
-				result.Mensagem = e.Message;
+				consulta.Codigo = "ERRO-WS";
+				consulta.Mensagem = e.Message;
 			}
 			if (consulta.Sucesso)
 			{
@@ -2490,15 +2490,15 @@ namespace Garlavel.Servicos
 
 			var xmlResposta = (string)null;
 
-			var envio = (ItemResult<string>)null;
+			var envio = new ItemResult<string>();
 			try
 			{
 				envio = RemoteInvokeGeracao(xml, "EnviarLoteRpsSincrono");
 			}
 			catch (Exception e)
 			{
-				result.Codigo = "ERRO-WS";
-				result.Mensagem = e.Message;
+				envio.Codigo = "ERRO-WS";
+				envio.Mensagem = e.Message;
 			}
 			if (envio.Sucesso)
 			{
@@ -2532,11 +2532,11 @@ namespace Garlavel.Servicos
 								cnsNfseRps.IdentificacaoRps = DADOS.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps;
 
 								var cnsNfseRespRps = ExecutaServico(cnsNfseRps, out xml);
-								if (cnsNfseRespRps.Dados.Item is Garlavel.XML4313201.EnviarLoteRpsSincronoRespostaListaNfse)
+								if (cnsNfseRespRps.Dados != null && cnsNfseRespRps.Dados.Item is Garlavel.XML4313201.EnviarLoteRpsSincronoRespostaListaNfse)
 								{
 									result.Sucesso = true;
 								}
-								else if (cnsNfseRespRps.Dados.Item is Garlavel.XML4313201.tcCompNfse)
+								else if (cnsNfseRespRps.Dados != null && cnsNfseRespRps.Dados.Item is Garlavel.XML4313201.tcCompNfse)
 								{
 									result.Dados.Item = new Garlavel.XML4313201.EnviarLoteRpsSincronoRespostaListaNfse
 									{
@@ -2620,15 +2620,15 @@ namespace Garlavel.Servicos
 
 			xml = GetXML(DADOS);
 
-			var consulta = (ItemResult<string>)null;
+			var consulta = new ItemResult<string>();
 			try
 			{
 				consulta = GerarNfse(xml);
 			}
 			catch (Exception e)
 			{
-				result.Codigo = "ERRO-WS";
-				result.Mensagem = e.Message;
+				consulta.Codigo = "ERRO-WS";
+				consulta.Mensagem = e.Message;
 			}
 			if (consulta.Sucesso)
 			{
@@ -2681,15 +2681,15 @@ namespace Garlavel.Servicos
 
 			xml = GetXML(DADOS);
 
-			var consulta = (ItemResult<string>)null;
+			var consulta = new ItemResult<string>();
 			try
 			{
 				consulta = CancelarNfse(xml);
 			}
 			catch (Exception e)
 			{
-				result.Codigo = "ERRO-WS";
-				result.Mensagem = e.Message;
+				consulta.Codigo = "ERRO-WS";
+				consulta.Mensagem = e.Message;
 			}
 			if (consulta.Sucesso)
 			{

@@ -71,14 +71,15 @@ namespace Garlavel.Tests
         /// <summary>
         /// Inicia o programa em modo serviço, entrega a linha em Nota.nfse e devolve a resposta
         /// (LINK;RESULTADO;MENSAGEM) que ele grava em Nota.rsp; termina o serviço com Terminar.nfse.
+        /// Com semCertificado, o programa roda sem o repositório de certificados do usuário.
         /// </summary>
-        public static string Executar(string linha, int segundos = 120)
+        public static string Executar(string linha, int segundos = 120, bool semCertificado = false)
         {
             if (Directory.Exists(PastaNFSe))
             {
                 Directory.Delete(PastaNFSe, true);
             }
-            using (Process programa = Iniciar("INICIAR"))
+            using (Process programa = Iniciar("INICIAR", semCertificado))
             {
                 try
                 {
@@ -146,7 +147,7 @@ namespace Garlavel.Tests
             }, 30);
         }
 
-        public static Process Iniciar(string argumento)
+        public static Process Iniciar(string argumento, bool semCertificado = false)
         {
             ProcessStartInfo info = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\"", Path.Combine(PastaExe, "GarlavelNFS-e.exe"), argumento))
             {
@@ -154,6 +155,11 @@ namespace Garlavel.Tests
                 WorkingDirectory = PastaExe,
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (semCertificado)
+            {
+                // O Mono guarda os certificados do usuário em $XDG_CONFIG_HOME/.mono/certs.
+                info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Path.GetTempPath(), "garlavel-testes", Guid.NewGuid().ToString("N"));
+            }
             return Process.Start(info);
         }
 

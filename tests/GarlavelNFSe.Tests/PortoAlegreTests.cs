@@ -63,8 +63,9 @@ namespace Garlavel.Tests
 
         /// <summary>
         /// A nota com protocolo e sem código de verificação é recuperada pela consulta do lote:
-        /// volta com o número e o código que a prefeitura emitiu, sem nova emissão. (103 é do
-        /// CONSUMIDOR FINAL, que Porto Alegre aceita.)
+        /// volta com o número e o código que a prefeitura emitiu, sem nova emissão; sem certificado,
+        /// a consulta responde o erro do certificado. (103 é do CONSUMIDOR FINAL, que Porto Alegre
+        /// aceita.)
         /// </summary>
         [Fact]
         public void NotaComProtocoloSemCodigoRecuperaPeloLote()
@@ -76,6 +77,7 @@ namespace Garlavel.Tests
             string emitida = Ambiente.Consultar(banco, consulta);
             Ambiente.Consultar(banco, "UPDATE Tabela_Nota1 SET StatusNFe = 0, Numero = 0, ChaveNFe = NULL WHERE Link = 103");
 
+            Assert.Equal("103;ERRO;ERRO-CERTIFICADO - Nenhum certificado informado!", Ambiente.Executar(Ambiente.Linha(banco, 103, "TRANSMITIR", 1), 30, true));
             Assert.Equal("103" + OK, Ambiente.Executar(Ambiente.Linha(banco, 103, "TRANSMITIR", 1)));
             Assert.Equal(emitida, Ambiente.Consultar(banco, consulta));
         }
