@@ -110,8 +110,8 @@ namespace Garlavel.Servicos
                 if (registroEventoResult.Sucesso)
                 {
                     // The note is marked cancelled before the file-name steps. An exception in the
-                    // try below therefore leaves it cancelled in the database while this method
-                    // returns Sucesso false.
+                    // try below is swallowed, and the note stays cancelled with a successful result.
+                    result.Sucesso = true;
                     db.Update_NFSe_Cancelamento(LinkPrincipal, "Cancelamento de NFS-e homologado");
                     try
                     {
@@ -126,7 +126,7 @@ namespace Garlavel.Servicos
                         {
                             Directory.CreateDirectory(Path.GetDirectoryName(pathNFSeCanc));
                         }
-                        result.Sucesso = true;
+                        File.WriteAllText(pathNFSeCanc, eventoXmlGZipB64);
                     }
                     catch (Exception ex)
                     {
@@ -339,9 +339,10 @@ namespace Garlavel.Servicos
             {
                 // A codigo starting with "00001" is treated as acceptance. Any other code is read
                 // as "code - message" and split at the first hyphen, so "00123 - texto" gives
-                // Codigo "00123" and Mensagem "texto".
+                // Codigo "00123" and Mensagem "texto". A text with no hyphen is all Mensagem.
                 if (err.InnerText.StartsWith("00001"))
                 {
+                    result.Sucesso = true;
                     db.Update_NFSe_Cancelamento(LinkPrincipal, "Cancelamento de NFS-e homologado");
                     try
                     {
@@ -351,7 +352,7 @@ namespace Garlavel.Servicos
 
                         // Date and time arrive as separate elements in dd/MM/yyyy and HH:mm:ss. A
                         // missing element lands in the empty catch, after the database update has
-                        // already run.
+                        // already run, and the cancellation still counts as done.
                         DateTime dtNFSe = DateTime.ParseExact(eData.InnerText.Trim() + " " + eHora.InnerText.Trim(), "dd/MM/yyyy HH:mm:ss", null);
                         string fileName = dtNFSe.Year.ToString() + eNumero.InnerText.PadLeft(11, '0');
 
@@ -365,7 +366,6 @@ namespace Garlavel.Servicos
                         // The whole response document is stored as the cancellation file, not only
                         // the codigo node.
                         cancelarNfseResult.Dados.OwnerDocument.Save(pathNFSeCanc);
-                        result.Sucesso = true;
                     }
                     catch (Exception ex)
                     {
@@ -375,8 +375,8 @@ namespace Garlavel.Servicos
                 {
                     string[] parte = err.InnerText.Trim().Split(new[] { '-' }, 2);                   
                     result.Sucesso = false;
-                    result.Codigo = parte[0].Trim();
-                    result.Mensagem = parte[1].Trim();
+                    result.Codigo = parte.Length > 1 ? parte[0].Trim() : "";
+                    result.Mensagem = parte[parte.Length - 1].Trim();
                 }
             }
             else 
@@ -423,7 +423,7 @@ namespace Garlavel.Servicos
                     var request = new RestRequest(Method.POST);
                     request.AddHeader("Content-Type", "multipart/form-data");
                     request.AddHeader("Authorization", credentials);
-                    request.AddHeader("cidade", "cidade=treina_bentogoncalves");
+                    request.AddHeader("cidade", "bentogoncalves");
                     request.AlwaysMultipartFormData = true;
                     request.AddFile("s",fileName);
                     var response=client.Execute(request);
@@ -536,7 +536,7 @@ namespace Garlavel.Servicos
                 else
                 {
                     dddTomador = "0" + foneTomador.Substring(0, 2);
-                    foneTomador = foneTomador.Substring(2, 7);
+                    foneTomador = foneTomador.Substring(2, 9);
                 }
             }
             else

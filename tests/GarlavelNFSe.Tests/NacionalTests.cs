@@ -31,6 +31,7 @@ namespace Garlavel.Tests
             Assert.Equal("801;OK;Processo finalizado com sucesso!", Ambiente.Executar(Ambiente.Linha(banco, 801, "CANCELAR", 8, extra: "AN")));
 
             Assert.Equal("5|" + nota[3], Ambiente.Consultar(banco, "SELECT StatusNFe, ChaveNFe FROM Tabela_Nota1 WHERE Link = 801"));
+            Assert.Contains("<chNFSe>" + nota[3] + "</chNFSe>", File.ReadAllText(xml.Replace(".xml", "-Can.xml")));
         }
 
         [Theory]
