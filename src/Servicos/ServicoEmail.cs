@@ -57,6 +57,8 @@ namespace Garlavel.Servicos
                     string msg = "Não é possível enviar o e-mail, as configurações de envio direto estão incompletas ou inválidas:\n - ";
                     msg += string.Join("\n - ", erros.ToArray()); 
                     MessageErro(msg);
+                    HideMess();
+                    return new InfoResult { Sucesso = false, Mensagem = msg };
                 }
             }
             

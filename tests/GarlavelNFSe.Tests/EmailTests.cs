@@ -82,14 +82,15 @@ namespace Garlavel.Tests
         [Theory]
         [InlineData("pdf", "104;ERRO;Não foi possível encontrar o PDF da nota de serviço {0}.")]
         [InlineData("xml", "104;ERRO;Não foi possível encontrar o XML da nota de serviço {1}.")]
-        [InlineData("host", "104;ERRO;[Host] para envio de e-mail não cadastrado!")]
+        [InlineData("host", "104;ERRO;Não é possível enviar o e-mail, as configurações de envio direto estão incompletas ou inválidas:\n - Host: Não informado!")]
+        [InlineData("porta", "104;ERRO;Não é possível enviar o e-mail, as configurações de envio direto estão incompletas ou inválidas:\n - Porta: [abc] Inválida!")]
         public void EmailSemAnexoOuHostRespondeErroSemMudarStatus(string falta, string esperado)
         {
             string pdf, xml;
             string banco = CriarNota(out pdf, out xml);
-            if (falta == "host")
+            if (falta == "host" || falta == "porta")
             {
-                Ambiente.Consultar(banco, "UPDATE Tabela_Config SET Email_Host = ''");
+                Ambiente.Consultar(banco, falta == "host" ? "UPDATE Tabela_Config SET Email_Host = ''" : "UPDATE Tabela_Config SET Email_Port = 'abc'");
             }
             else
             {
@@ -121,7 +122,8 @@ namespace Garlavel.Tests
         }
 
         /// <summary>
-        /// Executa confirmando (Enter) as mensagens do programa, que param o modo serviço até o OK.
+        /// Executa confirmando (Enter) as mensagens do programa, que param o modo serviço até o OK;
+        /// devolve a resposta inteira, que pode ter mais de uma linha.
         /// </summary>
         static string ExecutarFechandoMensagens(string linha)
         {
@@ -140,7 +142,8 @@ namespace Garlavel.Tests
                 fechar.Start();
                 try
                 {
-                    return Ambiente.Executar(linha);
+                    Ambiente.Executar(linha);
+                    return string.Join("\n", File.ReadAllLines(Path.Combine(Ambiente.PastaNFSe, "Nota.rsp")).Skip(1));
                 }
                 finally
                 {
