@@ -1804,7 +1804,7 @@ namespace Garlavel.Servicos
                     }
                     else
                     {
-                        rps.InfRps.Servico.Valores.ValorIss = Math.Round(toDecimal(row["Valor_ISS"]) / 100, 2);
+                        rps.InfRps.Servico.Valores.ValorIss = Math.Round(toDecimal(row["Valor_ISS"]), 2);
                         rps.InfRps.Servico.Valores.Aliquota = Math.Round(toDecimal(row["Aliquota_ISS"]) / 100, 4);
                         //Caso não haja aliquotas retiro a tag
                         if (rps.InfRps.Servico.Valores.Aliquota > 0)
@@ -2946,7 +2946,7 @@ namespace Garlavel.Servicos
                     }
                     else
                     {
-                        rps.InfRps.Servico.Valores.ValorIss = Math.Round(toDecimal(row["Valor_ISS"]) / 100, 2);
+                        rps.InfRps.Servico.Valores.ValorIss = Math.Round(toDecimal(row["Valor_ISS"]), 2);
                         rps.InfRps.Servico.Valores.Aliquota = Math.Round(toDecimal(row["Aliquota_ISS"]) / 100, 4);
                         if (rps.InfRps.Servico.Valores.Aliquota > 0)
                         {

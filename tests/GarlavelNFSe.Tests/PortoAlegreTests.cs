@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -39,6 +40,20 @@ namespace Garlavel.Tests
             Assert.Equal("101" + OK, Ambiente.Executar(Ambiente.Linha(banco, 101, "CANCELAR", 1)));
             Assert.Equal("5", Ambiente.Consultar(banco, "SELECT StatusNFe FROM Tabela_Nota1 WHERE Link = 101"));
             Assert.True(File.Exists(xml + "-Can.xml"));
+        }
+
+        /// <summary>
+        /// "Validar (Testes)" (série LFG-, o primeiro botão da janela de homologação) simula a NFS-e
+        /// com os valores do RPS: a nota guarda o ISS declarado (36,00), não um centésimo dele.
+        /// </summary>
+        [Fact]
+        public void ValidarEmTestesGuardaOIssDaNota()
+        {
+            string banco = Ambiente.CriarBanco(1);
+            Process.Start("timeout", "90 xdotool search --sync --name Homologa windowfocus --sync key space");
+
+            Assert.Equal("101" + OK, Ambiente.Executar(string.Join(";", banco, 101, "10.00.00", "1", "TRANSMITIR", "SILENCIOSO=SIM", Ambiente.Licenca(1, "LFG-0001"))));
+            Assert.Equal("36.0", Ambiente.Consultar(banco, "SELECT Valor_ISS FROM Tabela_Nota1 WHERE Link = 101"));
         }
 
         /// <summary>
