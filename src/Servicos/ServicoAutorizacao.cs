@@ -43,14 +43,14 @@ namespace Garlavel.Servicos
         /// </summary>
         public static string compactaGZIP(string texto)
         {
-            byte[] data = Encoding.ASCII.GetBytes(texto);
+            byte[] data = Encoding.UTF8.GetBytes(texto);
             using (var mso = new MemoryStream())
             {
                 // The GZipStream must be closed before mso.ToArray() is read. Closing it flushes
                 // the final block and the gzip trailer, and without them the output is truncated.
                 using (var gs = new System.IO.Compression.GZipStream(mso, System.IO.Compression.CompressionMode.Compress))
                 {
-                    gs.Write(data, 0, texto.Length);
+                    gs.Write(data, 0, data.Length);
                 }
                 var bytesOutput = mso.ToArray();
                 return Convert.ToBase64String(bytesOutput);
@@ -433,10 +433,10 @@ namespace Garlavel.Servicos
             SerieNFSe = serie;
 
 
-            // The DPS Id is "DPS", then the city code, "2", the CNPJ padded to 14 digits, a fixed
-            // "00001", and the link padded to 15 digits. With a 7-digit city code it is
-            // 3+7+1+14+5+15 = 45 characters.
-            var idDPS = "DPS" + CodigoCidade + "2" + Program.Lic.CNPJ.PadLeft(14, '0') + "1".PadLeft(5, '0') + LinkPrincipal.ToString(new String('0', 15));
+            // The DPS Id is "DPS", then the city code, "2", the CNPJ padded to 14 digits, the
+            // series padded to 5 digits, and the link padded to 15 digits. With a 7-digit city
+            // code it is 3+7+1+14+5+15 = 45 characters.
+            var idDPS = "DPS" + CodigoCidade + "2" + Program.Lic.CNPJ.PadLeft(14, '0') + serie.PadLeft(5, '0') + LinkPrincipal.ToString(new String('0', 15));
 
             var xml = new Garlavel.AmbienteNacional.TCDPS();
 
@@ -549,8 +549,8 @@ namespace Garlavel.Servicos
 
 
             // cServ and valores hold a single service each. When there are several rows, each pass
-            // overwrites the same fields, and the last row's code, description and value are what
-            // get serialized.
+            // overwrites the same fields, and the last row's code and description are what get
+            // serialized. vServ is the sum of all the rows.
             if ((switched != null) && (switched.Rows.Count > 0))
             {
 
@@ -579,7 +579,7 @@ namespace Garlavel.Servicos
 
                     // vServ always uses a dot as its decimal separator, whatever the culture
                     // formatted.
-                    xml.infDPS.valores.vServPrest.vServ = string.Format("{0:0.00}", toDecimal(rdue["Total"])).Replace(",", ".");
+                    xml.infDPS.valores.vServPrest.vServ = string.Format("{0:0.00}", switched.Rows.Cast<DataRow>().Sum(r => toDecimal(r["Total"]))).Replace(",", ".");
 
                     string tipoTribISS = row["Codigo_Tributacao_ISSQN"].ToString();
 
@@ -682,15 +682,22 @@ namespace Garlavel.Servicos
                         NFSeService.fCertificado);
                 }
                 ir.Sucesso = false;
-                
+                return ir;
             }
             else
             {
                 // Only the element named infDPS is signed. A return value of zero means the
-                // signature succeeded, and only then is the signed text swapped in.
+                // signature succeeded, and only then is the signed text swapped in. Any other
+                // value returns the signing error.
                 if (AssDigital.Assinar(xmldadosAMBIENTENACIONAL, "infDPS", NFSeService.CurrentCertificado) == 0)
                 {
                     xmldadosAMBIENTENACIONAL = AssDigital.XMLStringAssinado;
+                }
+                else
+                {
+                    ir.Codigo = "ERRO-ASSINA-DPS";
+                    ir.Mensagem = AssDigital.mensagemResultado;
+                    return ir;
                 }
 
 

@@ -10,11 +10,21 @@ namespace Garlavel.Tests
     /// </summary>
     public class NacionalTests
     {
-        [Fact]
-        public void TransmitirECancelarPelaApiNacional()
+        /// <summary>
+        /// A DPS leva a série da nota no Id, e vServ é o total da nota também com dois serviços
+        /// (2ª linha: série 2 e 1500 em 1000 + 500, em dois códigos).
+        /// </summary>
+        [Theory]
+        [InlineData("", "1")]
+        [InlineData("UPDATE Tabela_Nota1 SET Serie = '2' WHERE Link = 801; UPDATE Tabela_Nota2 SET Valor = 1000 WHERE Link = 801; INSERT INTO Tabela_Nota2 (Link, Codigo, Valor) VALUES (801, '1003', 500);", "2")]
+        public void TransmitirECancelarPelaApiNacional(string preparo, string serie)
         {
             Ambiente.IniciarPrefeituras();
             string banco = Ambiente.CriarBanco(8);
+            if (preparo.Length > 0)
+            {
+                Ambiente.Consultar(banco, preparo);
+            }
 
             Assert.Equal("801;OK;Processo finalizado com sucesso!", Ambiente.Executar(Ambiente.Linha(banco, 801, "TRANSMITIR", 8, extra: "AN")));
 
@@ -22,10 +32,11 @@ namespace Garlavel.Tests
             Assert.Equal("4", nota[0]);
             Assert.Equal(50, nota[3].Length);
             Assert.Equal(int.Parse(nota[3].Substring(23, 13)).ToString(), nota[1]);
-            Assert.Equal("1", nota[2]);
+            Assert.Equal(serie, nota[2]);
             Assert.NotEqual("", nota[4]);
             string xml = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(banco), "XML"), "*" + nota[1].PadLeft(11, '0') + ".xml", SearchOption.AllDirectories).Single();
             Assert.Contains("Id=\"NFS" + nota[3] + "\"", File.ReadAllText(xml));
+            Assert.Contains("Id=\"DPS4314902210764374000137" + serie.PadLeft(5, '0') + "000000000000801\"", File.ReadAllText(xml));
             Assert.Contains("<vServ>1500.00</vServ>", File.ReadAllText(xml));
 
             Assert.Equal("801;OK;Processo finalizado com sucesso!", Ambiente.Executar(Ambiente.Linha(banco, 801, "CANCELAR", 8, extra: "AN")));
