@@ -2240,8 +2240,11 @@ namespace Garlavel.Servicos
 
                         nfse.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Endereco = StringUtil.SemAcentos(row["Endereco_Logradouro"].ToString());
                         nfse.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Bairro = StringUtil.SemAcentos(row["Bairro"].ToString());
-                        nfse.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipio = int.Parse(row["Codigo_Cidade"].ToString());
-                        nfse.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipioSpecified = true;
+                        if (!string.IsNullOrEmpty(row["Codigo_Cidade"].ToString()))
+                        {
+                            nfse.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipio = int.Parse(row["Codigo_Cidade"].ToString());
+                            nfse.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipioSpecified = true;
+                        }
                         nfse.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Cep = StringUtil.SomenteNumeros(row["Cep"].ToString());
                         nfse.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Uf = row["Uf"].ToString();
                         nfse.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Numero = row["Endereco_Numero"].ToString();
@@ -2328,7 +2331,7 @@ namespace Garlavel.Servicos
                     if (toDecimal(row["INSS"]) > 0)
                     {
                         nfse.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorInss = toDecimal(row["INSS"]);
-                        nfse.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorInssSpecified = false;
+                        nfse.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorInssSpecified = true;
                     }
                     nfse.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorCsll = 0;
                     nfse.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorCsllSpecified = true;
@@ -2342,7 +2345,7 @@ namespace Garlavel.Servicos
                         // For Simples Nacional, a positive rate makes ISS payable with value and
                         // rate. A zero rate is sent as an exemption with both value and rate left
                         // out.
-                        if (Convert.ToDecimal(row["Aliquota_ISS"]) > 0)
+                        if (toDecimal(row["Aliquota_ISS"]) > 0)
                         {
                             nfse.InfDeclaracaoPrestacaoServico.Servico.ExigibilidadeISS = 1;
                             nfse.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorIss = toDecimal(row["Valor_ISS"]);
@@ -2397,7 +2400,7 @@ namespace Garlavel.Servicos
                     {
                         nfse.InfDeclaracaoPrestacaoServico.Rps.RpsSubstituido = new Garlavel.XML4313201.tcIdentificacaoRps();
                         nfse.InfDeclaracaoPrestacaoServico.Rps.RpsSubstituido.Numero = this.LinkSecundario.ToString();
-                        nfse.InfDeclaracaoPrestacaoServico.Rps.RpsSubstituido.Serie = "A";
+                        nfse.InfDeclaracaoPrestacaoServico.Rps.RpsSubstituido.Serie = "1";
                         nfse.InfDeclaracaoPrestacaoServico.Rps.RpsSubstituido.Tipo = 1;
                     }
 

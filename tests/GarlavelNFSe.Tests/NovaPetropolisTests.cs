@@ -22,7 +22,10 @@ namespace Garlavel.Tests
         {
             string banco = Ambiente.CriarBanco(2);
 
-            Assert.Equal("202" + OK, Ambiente.Executar(Ambiente.Linha(banco, 202, "TRANSMITIR", 2)));
+            // 202 substitui o RPS 201, que esta cidade numera na série 1; a cliente está sem o
+            // código IBGE da cidade.
+            Ambiente.Consultar(banco, "UPDATE Tabela_Cli SET Codigo_Cidade = NULL WHERE Codigo = 22");
+            Assert.Equal("202" + OK, Ambiente.Executar(string.Join(";", banco, "202,201", "10.00.00", "1", "TRANSMITIR", "SILENCIOSO=SIM", Ambiente.Licenca(2))));
 
             // Status 4, número, protocolo e código de verificação; DadosAdicionais segue como o ERP
             // gravou ("descrição|outras informações").
@@ -33,6 +36,7 @@ namespace Garlavel.Tests
             Assert.NotEmpty(nota[3]);
             Assert.Equal("Contrato 15/2026", nota.Last());
             string xml = Directory.GetFiles(Path.GetDirectoryName(banco), "*" + int.Parse(nota[1]).ToString("00000000000") + ".xml", SearchOption.AllDirectories).Single();
+            Assert.Matches(@"<RpsSubstituido>\s*<Numero>201</Numero>\s*<Serie>1</Serie>", File.ReadAllText(xml));
 
             Assert.Equal("202" + OK, Ambiente.Executar(Ambiente.Linha(banco, 202, "CANCELAR", 2)));
 
