@@ -905,11 +905,12 @@ namespace Garlavel.Servicos
                 {
                     // The error text is split at the first '-' only, so dashes inside the message
                     // survive. For example, "00045 - Item - x" gives code "00045" and message
-                    // "Item - x".
+                    // "Item - x". A code without '-', or a reply without codigo, keeps the whole
+                    // reply as the message.
                     string[] tmp = codigo.Split(new char[] { '-' }, 2);
                     result.Sucesso = false;
                     result.Codigo = tmp[0].Trim();
-                    result.Mensagem = tmp[1].Trim();
+                    result.Mensagem = (tmp.Length > 1 ? tmp[1] : resultAutorizacao.Dados).Trim();
 
                     // Code 00045 gets an extra hint that a service list code may not be enabled
                     // with the city.
@@ -960,7 +961,7 @@ namespace Garlavel.Servicos
         private ItemResult<string> autorizaNFSeXml(DataRow row)
         {
             ItemResult<string> ir = new ItemResult<string> { Sucesso = false };
-            var localArq = Path.Combine(Path.GetTempPath(), Path.GetTempFileName()) + ".xml";
+            var localArq = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()) + ".xml";
             var xmldados = gerar_Xml_NFSe_Autorizacao(row);
 
             File.WriteAllText(localArq, xmldados);
@@ -1090,7 +1091,7 @@ namespace Garlavel.Servicos
                 else
                 {
                     telefonetomador = "0" + tomadorendddfone.Substring(0, 2);
-                    tomadorendddfone = tomadorendddfone.Substring(2, 7);
+                    tomadorendddfone = tomadorendddfone.Substring(2, 9);
                 }
             }
             else
@@ -1108,7 +1109,7 @@ namespace Garlavel.Servicos
             string timeEmissaoNfs = string.Format("{0:HH:mm:ss}", row["Dia"]);
 
 
-            if (Convert.ToDecimal(row["Aliquota_ISS"]) > 0)
+            if (toDecimal(row["Aliquota_ISS"]) > 0)
             {
                 strCIDDISPONIVELISSQN = string.Format("{0:0.00}", row["Aliquota_ISS"]);
             }

@@ -40,6 +40,19 @@ namespace Garlavel.Tests
         }
 
         /// <summary>
+        /// Serviços sem alíquota no cadastro (Tabela_Pro.Aliquota_ISS nula) também são transmitidos.
+        /// </summary>
+        [Fact]
+        public void TransmitirServicosSemAliquota()
+        {
+            string banco = Ambiente.CriarBanco(7);
+            Ambiente.Consultar(banco, "UPDATE Tabela_Pro SET Aliquota_ISS = NULL");
+
+            Assert.Equal("701;OK;Processo finalizado com sucesso!", Ambiente.Executar(Ambiente.Linha(banco, 701, "TRANSMITIR", 7)));
+            Assert.Equal("4", Ambiente.Consultar(banco, "SELECT StatusNFe FROM Tabela_Nota1 WHERE Link = 701"));
+        }
+
+        /// <summary>
         /// Uma NFS-e que o IPM não emitiu não é cancelada; um CNPJ sem licença do IPM não envia nada.
         /// </summary>
         [Theory]
