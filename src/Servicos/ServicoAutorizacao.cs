@@ -1285,7 +1285,7 @@ namespace Garlavel.Servicos
                     if (!comporResult.Sucesso)
                     {
                         db.Update_Dados_Nota(this.LinkPrincipal, RpsStatus.RPS_NaoProcessado);
-                        db.Update_NFSe_Erro(this.LinkPrincipal, result.ToString());
+                        db.Update_NFSe_Erro(this.LinkPrincipal, comporResult.ToString());
                         return comporResult.ToInfoResult();
                     }
                     ShowMess("Autorizando nota...");
@@ -1307,7 +1307,7 @@ namespace Garlavel.Servicos
                     if (!comporResult.Sucesso)
                     {
                         db.Update_Dados_Nota(this.LinkPrincipal, RpsStatus.RPS_NaoProcessado);
-                        db.Update_NFSe_Erro(this.LinkPrincipal, result.ToString());
+                        db.Update_NFSe_Erro(this.LinkPrincipal, comporResult.ToString());
                         return comporResult.ToInfoResult();
                     }
                     // In test mode the lot is not signed. The note is marked processed right after
@@ -2038,7 +2038,7 @@ namespace Garlavel.Servicos
                     if (!comporResult.Sucesso)
                     {
                         db.Update_Dados_Nota(this.LinkPrincipal, RpsStatus.RPS_NaoProcessado);
-                        db.Update_NFSe_Erro(this.LinkPrincipal, result.ToString());
+                        db.Update_NFSe_Erro(this.LinkPrincipal, comporResult.ToString());
                         return comporResult.ToInfoResult();
                     }
                     ShowMess("Autorizando nota...");
@@ -2058,7 +2058,7 @@ namespace Garlavel.Servicos
                     if (!comporResult.Sucesso)
                     {
                         db.Update_Dados_Nota(this.LinkPrincipal, RpsStatus.RPS_NaoProcessado);
-                        db.Update_NFSe_Erro(this.LinkPrincipal, result.ToString());
+                        db.Update_NFSe_Erro(this.LinkPrincipal, comporResult.ToString());
                         return comporResult.ToInfoResult();
                     }
                     executeResult = service.ExecutaServicoTestes(comporResult.Dados, out xmlResult);
@@ -2515,7 +2515,7 @@ namespace Garlavel.Servicos
                     if (!comporResult.Sucesso)
                     {
                         localParametros.Update_Dados_Nota(this.LinkPrincipal, RpsStatus.RPS_NaoProcessado);
-                        localParametros.Update_NFSe_Erro(this.LinkPrincipal, result.ToString());
+                        localParametros.Update_NFSe_Erro(this.LinkPrincipal, comporResult.ToString());
                         return comporResult.ToInfoResult();
                     }
                     ShowMess("Autorizando nota...");
@@ -2544,7 +2544,7 @@ namespace Garlavel.Servicos
                     if (!comporResult.Sucesso)
                     {
                         localParametros.Update_Dados_Nota(this.LinkPrincipal, RpsStatus.RPS_NaoProcessado);
-                        localParametros.Update_NFSe_Erro(this.LinkPrincipal, result.ToString());
+                        localParametros.Update_NFSe_Erro(this.LinkPrincipal, comporResult.ToString());
                         return comporResult.ToInfoResult();
                     }
                     // The test execution also receives LinkPrincipal, and the note is marked
@@ -3166,7 +3166,7 @@ namespace Garlavel.Servicos
             // with Substring(4).
             infNfseSrv.Numero = nfse.InfNfse.Competencia.ToString("yyyy") + numeroNFSe;
 
-            xmlResult = NFSeService.GetXML(nfse);
+            xmlResult = NFSeService.GetXML(consLote.CompNfse[0]);
             try
             {
                 var caminhoXml = GetCaminhoArquivoXml(nfse.InfNfse.Numero + ".xml");
