@@ -43,14 +43,14 @@ namespace Garlavel.Servicos
         /// </summary>
         public static string compactaGZIP(string texto)
         {
-            byte[] data = Encoding.ASCII.GetBytes(texto);
+            byte[] data = Encoding.UTF8.GetBytes(texto);
             using (var mso = new MemoryStream())
             {
                 // The GZipStream must be closed before mso.ToArray() is read. Closing it flushes
                 // the final block and the gzip trailer, and without them the output is truncated.
                 using (var gs = new System.IO.Compression.GZipStream(mso, System.IO.Compression.CompressionMode.Compress))
                 {
-                    gs.Write(data, 0, texto.Length);
+                    gs.Write(data, 0, data.Length);
                 }
                 var bytesOutput = mso.ToArray();
                 return Convert.ToBase64String(bytesOutput);
@@ -433,10 +433,10 @@ namespace Garlavel.Servicos
             SerieNFSe = serie;
 
 
-            // The DPS Id is "DPS", then the city code, "2", the CNPJ padded to 14 digits, a fixed
-            // "00001", and the link padded to 15 digits. With a 7-digit city code it is
-            // 3+7+1+14+5+15 = 45 characters.
-            var idDPS = "DPS" + CodigoCidade + "2" + Program.Lic.CNPJ.PadLeft(14, '0') + "1".PadLeft(5, '0') + LinkPrincipal.ToString(new String('0', 15));
+            // The DPS Id is "DPS", then the city code, "2", the CNPJ padded to 14 digits, the
+            // series padded to 5 digits, and the link padded to 15 digits. With a 7-digit city
+            // code it is 3+7+1+14+5+15 = 45 characters.
+            var idDPS = "DPS" + CodigoCidade + "2" + Program.Lic.CNPJ.PadLeft(14, '0') + serie.PadLeft(5, '0') + LinkPrincipal.ToString(new String('0', 15));
 
             var xml = new Garlavel.AmbienteNacional.TCDPS();
 
@@ -549,8 +549,8 @@ namespace Garlavel.Servicos
 
 
             // cServ and valores hold a single service each. When there are several rows, each pass
-            // overwrites the same fields, and the last row's code, description and value are what
-            // get serialized.
+            // overwrites the same fields, and the last row's code and description are what get
+            // serialized. vServ is the sum of all the rows.
             if ((switched != null) && (switched.Rows.Count > 0))
             {
 
@@ -579,7 +579,7 @@ namespace Garlavel.Servicos
 
                     // vServ always uses a dot as its decimal separator, whatever the culture
                     // formatted.
-                    xml.infDPS.valores.vServPrest.vServ = string.Format("{0:0.00}", toDecimal(rdue["Total"])).Replace(",", ".");
+                    xml.infDPS.valores.vServPrest.vServ = string.Format("{0:0.00}", switched.Rows.Cast<DataRow>().Sum(r => toDecimal(r["Total"]))).Replace(",", ".");
 
                     string tipoTribISS = row["Codigo_Tributacao_ISSQN"].ToString();
 
@@ -682,15 +682,22 @@ namespace Garlavel.Servicos
                         NFSeService.fCertificado);
                 }
                 ir.Sucesso = false;
-                
+                return ir;
             }
             else
             {
                 // Only the element named infDPS is signed. A return value of zero means the
-                // signature succeeded, and only then is the signed text swapped in.
+                // signature succeeded, and only then is the signed text swapped in. Any other
+                // value returns the signing error.
                 if (AssDigital.Assinar(xmldadosAMBIENTENACIONAL, "infDPS", NFSeService.CurrentCertificado) == 0)
                 {
                     xmldadosAMBIENTENACIONAL = AssDigital.XMLStringAssinado;
+                }
+                else
+                {
+                    ir.Codigo = "ERRO-ASSINA-DPS";
+                    ir.Mensagem = AssDigital.mensagemResultado;
+                    return ir;
                 }
 
 
@@ -898,11 +905,12 @@ namespace Garlavel.Servicos
                 {
                     // The error text is split at the first '-' only, so dashes inside the message
                     // survive. For example, "00045 - Item - x" gives code "00045" and message
-                    // "Item - x".
+                    // "Item - x". A code without '-', or a reply without codigo, keeps the whole
+                    // reply as the message.
                     string[] tmp = codigo.Split(new char[] { '-' }, 2);
                     result.Sucesso = false;
                     result.Codigo = tmp[0].Trim();
-                    result.Mensagem = tmp[1].Trim();
+                    result.Mensagem = (tmp.Length > 1 ? tmp[1] : resultAutorizacao.Dados).Trim();
 
                     // Code 00045 gets an extra hint that a service list code may not be enabled
                     // with the city.
@@ -953,7 +961,7 @@ namespace Garlavel.Servicos
         private ItemResult<string> autorizaNFSeXml(DataRow row)
         {
             ItemResult<string> ir = new ItemResult<string> { Sucesso = false };
-            var localArq = Path.Combine(Path.GetTempPath(), Path.GetTempFileName()) + ".xml";
+            var localArq = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()) + ".xml";
             var xmldados = gerar_Xml_NFSe_Autorizacao(row);
 
             File.WriteAllText(localArq, xmldados);
@@ -1083,7 +1091,7 @@ namespace Garlavel.Servicos
                 else
                 {
                     telefonetomador = "0" + tomadorendddfone.Substring(0, 2);
-                    tomadorendddfone = tomadorendddfone.Substring(2, 7);
+                    tomadorendddfone = tomadorendddfone.Substring(2, 9);
                 }
             }
             else
@@ -1101,7 +1109,7 @@ namespace Garlavel.Servicos
             string timeEmissaoNfs = string.Format("{0:HH:mm:ss}", row["Dia"]);
 
 
-            if (Convert.ToDecimal(row["Aliquota_ISS"]) > 0)
+            if (toDecimal(row["Aliquota_ISS"]) > 0)
             {
                 strCIDDISPONIVELISSQN = string.Format("{0:0.00}", row["Aliquota_ISS"]);
             }
@@ -1277,7 +1285,7 @@ namespace Garlavel.Servicos
                     if (!comporResult.Sucesso)
                     {
                         db.Update_Dados_Nota(this.LinkPrincipal, RpsStatus.RPS_NaoProcessado);
-                        db.Update_NFSe_Erro(this.LinkPrincipal, result.ToString());
+                        db.Update_NFSe_Erro(this.LinkPrincipal, comporResult.ToString());
                         return comporResult.ToInfoResult();
                     }
                     ShowMess("Autorizando nota...");
@@ -1299,7 +1307,7 @@ namespace Garlavel.Servicos
                     if (!comporResult.Sucesso)
                     {
                         db.Update_Dados_Nota(this.LinkPrincipal, RpsStatus.RPS_NaoProcessado);
-                        db.Update_NFSe_Erro(this.LinkPrincipal, result.ToString());
+                        db.Update_NFSe_Erro(this.LinkPrincipal, comporResult.ToString());
                         return comporResult.ToInfoResult();
                     }
                     // In test mode the lot is not signed. The note is marked processed right after
@@ -1804,7 +1812,7 @@ namespace Garlavel.Servicos
                     }
                     else
                     {
-                        rps.InfRps.Servico.Valores.ValorIss = Math.Round(toDecimal(row["Valor_ISS"]) / 100, 2);
+                        rps.InfRps.Servico.Valores.ValorIss = Math.Round(toDecimal(row["Valor_ISS"]), 2);
                         rps.InfRps.Servico.Valores.Aliquota = Math.Round(toDecimal(row["Aliquota_ISS"]) / 100, 4);
                         //Caso não haja aliquotas retiro a tag
                         if (rps.InfRps.Servico.Valores.Aliquota > 0)
@@ -2030,7 +2038,7 @@ namespace Garlavel.Servicos
                     if (!comporResult.Sucesso)
                     {
                         db.Update_Dados_Nota(this.LinkPrincipal, RpsStatus.RPS_NaoProcessado);
-                        db.Update_NFSe_Erro(this.LinkPrincipal, result.ToString());
+                        db.Update_NFSe_Erro(this.LinkPrincipal, comporResult.ToString());
                         return comporResult.ToInfoResult();
                     }
                     ShowMess("Autorizando nota...");
@@ -2050,7 +2058,7 @@ namespace Garlavel.Servicos
                     if (!comporResult.Sucesso)
                     {
                         db.Update_Dados_Nota(this.LinkPrincipal, RpsStatus.RPS_NaoProcessado);
-                        db.Update_NFSe_Erro(this.LinkPrincipal, result.ToString());
+                        db.Update_NFSe_Erro(this.LinkPrincipal, comporResult.ToString());
                         return comporResult.ToInfoResult();
                     }
                     executeResult = service.ExecutaServicoTestes(comporResult.Dados, out xmlResult);
@@ -2233,8 +2241,11 @@ namespace Garlavel.Servicos
 
                         nfse.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Endereco = StringUtil.SemAcentos(row["Endereco_Logradouro"].ToString());
                         nfse.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Bairro = StringUtil.SemAcentos(row["Bairro"].ToString());
-                        nfse.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipio = int.Parse(row["Codigo_Cidade"].ToString());
-                        nfse.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipioSpecified = true;
+                        if (!string.IsNullOrEmpty(row["Codigo_Cidade"].ToString()))
+                        {
+                            nfse.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipio = int.Parse(row["Codigo_Cidade"].ToString());
+                            nfse.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipioSpecified = true;
+                        }
                         nfse.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Cep = StringUtil.SomenteNumeros(row["Cep"].ToString());
                         nfse.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Uf = row["Uf"].ToString();
                         nfse.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Numero = row["Endereco_Numero"].ToString();
@@ -2321,7 +2332,7 @@ namespace Garlavel.Servicos
                     if (toDecimal(row["INSS"]) > 0)
                     {
                         nfse.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorInss = toDecimal(row["INSS"]);
-                        nfse.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorInssSpecified = false;
+                        nfse.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorInssSpecified = true;
                     }
                     nfse.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorCsll = 0;
                     nfse.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorCsllSpecified = true;
@@ -2335,7 +2346,7 @@ namespace Garlavel.Servicos
                         // For Simples Nacional, a positive rate makes ISS payable with value and
                         // rate. A zero rate is sent as an exemption with both value and rate left
                         // out.
-                        if (Convert.ToDecimal(row["Aliquota_ISS"]) > 0)
+                        if (toDecimal(row["Aliquota_ISS"]) > 0)
                         {
                             nfse.InfDeclaracaoPrestacaoServico.Servico.ExigibilidadeISS = 1;
                             nfse.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorIss = toDecimal(row["Valor_ISS"]);
@@ -2390,7 +2401,7 @@ namespace Garlavel.Servicos
                     {
                         nfse.InfDeclaracaoPrestacaoServico.Rps.RpsSubstituido = new Garlavel.XML4313201.tcIdentificacaoRps();
                         nfse.InfDeclaracaoPrestacaoServico.Rps.RpsSubstituido.Numero = this.LinkSecundario.ToString();
-                        nfse.InfDeclaracaoPrestacaoServico.Rps.RpsSubstituido.Serie = "A";
+                        nfse.InfDeclaracaoPrestacaoServico.Rps.RpsSubstituido.Serie = "1";
                         nfse.InfDeclaracaoPrestacaoServico.Rps.RpsSubstituido.Tipo = 1;
                     }
 
@@ -2504,7 +2515,7 @@ namespace Garlavel.Servicos
                     if (!comporResult.Sucesso)
                     {
                         localParametros.Update_Dados_Nota(this.LinkPrincipal, RpsStatus.RPS_NaoProcessado);
-                        localParametros.Update_NFSe_Erro(this.LinkPrincipal, result.ToString());
+                        localParametros.Update_NFSe_Erro(this.LinkPrincipal, comporResult.ToString());
                         return comporResult.ToInfoResult();
                     }
                     ShowMess("Autorizando nota...");
@@ -2533,7 +2544,7 @@ namespace Garlavel.Servicos
                     if (!comporResult.Sucesso)
                     {
                         localParametros.Update_Dados_Nota(this.LinkPrincipal, RpsStatus.RPS_NaoProcessado);
-                        localParametros.Update_NFSe_Erro(this.LinkPrincipal, result.ToString());
+                        localParametros.Update_NFSe_Erro(this.LinkPrincipal, comporResult.ToString());
                         return comporResult.ToInfoResult();
                     }
                     // The test execution also receives LinkPrincipal, and the note is marked
@@ -2946,7 +2957,7 @@ namespace Garlavel.Servicos
                     }
                     else
                     {
-                        rps.InfRps.Servico.Valores.ValorIss = Math.Round(toDecimal(row["Valor_ISS"]) / 100, 2);
+                        rps.InfRps.Servico.Valores.ValorIss = Math.Round(toDecimal(row["Valor_ISS"]), 2);
                         rps.InfRps.Servico.Valores.Aliquota = Math.Round(toDecimal(row["Aliquota_ISS"]) / 100, 4);
                         if (rps.InfRps.Servico.Valores.Aliquota > 0)
                         {
@@ -3155,7 +3166,7 @@ namespace Garlavel.Servicos
             // with Substring(4).
             infNfseSrv.Numero = nfse.InfNfse.Competencia.ToString("yyyy") + numeroNFSe;
 
-            xmlResult = NFSeService.GetXML(nfse);
+            xmlResult = NFSeService.GetXML(consLote.CompNfse[0]);
             try
             {
                 var caminhoXml = GetCaminhoArquivoXml(nfse.InfNfse.Numero + ".xml");
