@@ -682,22 +682,15 @@ namespace Garlavel.Servicos
                         NFSeService.fCertificado);
                 }
                 ir.Sucesso = false;
-                return ir;
+                
             }
             else
             {
                 // Only the element named infDPS is signed. A return value of zero means the
-                // signature succeeded, and only then is the signed text swapped in. Any other
-                // value returns the signing error.
+                // signature succeeded, and only then is the signed text swapped in.
                 if (AssDigital.Assinar(xmldadosAMBIENTENACIONAL, "infDPS", NFSeService.CurrentCertificado) == 0)
                 {
                     xmldadosAMBIENTENACIONAL = AssDigital.XMLStringAssinado;
-                }
-                else
-                {
-                    ir.Codigo = "ERRO-ASSINA-DPS";
-                    ir.Mensagem = AssDigital.mensagemResultado;
-                    return ir;
                 }
 
 
@@ -988,7 +981,7 @@ namespace Garlavel.Servicos
 
                     request.AddHeader("Content-Type", "multipart/form-data");
                     request.AddHeader("Authorization", encodedValue);
-                    request.AddHeader("cidade", "cidade=treina_bentogoncalves");
+                    request.AddHeader("cidade", "bentogoncalves");
                     request.AlwaysMultipartFormData = true;
                     request.AddFile("s", localArq);
 

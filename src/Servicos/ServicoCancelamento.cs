@@ -29,9 +29,8 @@ namespace Garlavel.Servicos
         /// </summary>
         public static string compactaGZIP(string texto)
         {
-            // ASCII gives exactly one byte per character, which is why texto.Length can serve as
-            // the byte count written below. Characters outside ASCII are encoded as '?'.
-            byte[] Input = System.Text.Encoding.ASCII.GetBytes(texto);
+            // UTF-8, the encoding DescompactaGZIP reads back; the byte count is Input.Length.
+            byte[] Input = System.Text.Encoding.UTF8.GetBytes(texto);
             using (MemoryStream result = new MemoryStream())
             {
                 // The GZipStream must be disposed before result.ToArray(). Disposing writes the
@@ -39,7 +38,7 @@ namespace Garlavel.Servicos
                 // block would return a truncated stream.
                 using (GZipStream input = new GZipStream(result, CompressionMode.Compress))
                 {
-                    input.Write(Input, 0, texto.Length);
+                    input.Write(Input, 0, Input.Length);
                 }
                 byte[] inArray = result.ToArray();
                 return System.Convert.ToBase64String(inArray);
@@ -55,8 +54,7 @@ namespace Garlavel.Servicos
             using (GZipStream output = new GZipStream(returnStream, CompressionMode.Decompress))
             {
                 output.CopyTo(input);
-                // Decoding as UTF-8 reads compactaGZIP output unchanged, since ASCII is a subset
-                // of UTF-8.
+                // Decoding as UTF-8 reads compactaGZIP output unchanged.
                 return System.Text.Encoding.UTF8.GetString(input.ToArray());
             }
         }
@@ -549,8 +547,8 @@ namespace Garlavel.Servicos
             string itemListaServico = StringUtil.SomenteNumeros(FormatarServicoLista(row["Lista_Servico"].ToString()));
             string discriminacaoServico = semAcento(row["Descricao"].ToString());
             string aliquotaISS = "0,00";
-            // A zero or negative rate keeps the literal "0,00".
-            if (Convert.ToDecimal(row["Aliquota_ISS"]) > 0)
+            // A zero, negative or missing rate keeps the literal "0,00".
+            if (Utils.DecimalUtil.ToDecimal(row["Aliquota_ISS"]) > 0)
             {
                 aliquotaISS = string.Format("{0:0.00}", row["Aliquota_ISS"]);
             }
